@@ -50,27 +50,6 @@ public sealed class ScheduleState : IEquatable<ScheduleState>
     public override int GetHashCode() => unchecked((((LastRolledDay.GetHashCode() * 397) ^ LastStartDay.GetHashCode()) * 397) ^ NextSerial);
 }
 
-public enum SchedulerOutcome
-{
-    /// <summary>Nothing changed and nothing started.</summary>
-    None,
-
-    /// <summary>A new storm entered its warning. The state's Current is it.</summary>
-    Started,
-
-    /// <summary>An in-progress storm reached its announced end. The state no longer has one.</summary>
-    Finished,
-
-    /// <summary>An in-progress storm was stopped.</summary>
-    Stopped,
-
-    /// <summary>A summon or stop could not apply; the state is unchanged.</summary>
-    Refused,
-
-    /// <summary>A summon met a storm still in progress; the state is unchanged.</summary>
-    Busy
-}
-
 public readonly struct SchedulerResult
 {
     public SchedulerResult(ScheduleState state, SchedulerOutcome outcome)

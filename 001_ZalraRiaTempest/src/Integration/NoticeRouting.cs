@@ -1,14 +1,5 @@
 namespace ZalraRia.Tempest.Integration;
 
-/// <summary>Where a message should go. Routing on three facts keeps the policy testable.</summary>
-public enum NoticeRoute
-{
-    Journal,
-    Kit,
-    Native,
-    Log
-}
-
 public static class NoticeRoutes
 {
     /// <summary>

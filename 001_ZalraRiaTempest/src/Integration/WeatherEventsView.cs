@@ -41,7 +41,7 @@ public readonly struct WeatherEventsView : IEquatable<WeatherEventsView>
     {
         if (e == null) return default;
         PhaseState state = Timeline.At(e, now);
-        if (state.Phase == EventPhase.None) return default;
+        if (state.Phase == EventPhase.Idle) return default;
         // Clamped to 0..3600 before the narrowing cast, so a negative or huge remainder never
         // reaches a reader.
         float seconds = (float)Math.Max(0, Math.Min((double)MaximumSecondsLeft, state.SecondsLeft));
@@ -63,7 +63,7 @@ public readonly struct WeatherEventsView : IEquatable<WeatherEventsView>
     {
         if (e == null) return (default, string.Empty);
         PhaseState state = Timeline.At(e, now);
-        if (state.Phase == EventPhase.None) return (default, string.Empty);
+        if (state.Phase == EventPhase.Idle) return (default, string.Empty);
         float seconds = (float)Math.Max(0, Math.Min((double)MaximumSecondsLeft, state.SecondsLeft));
         // Unlike Read, extended kinds keep their own number here instead of folding to neutral.
         var view = new WeatherEventsView(WeatherEventsDetail.Number(e.Kind), (int)state.Phase,

@@ -252,13 +252,13 @@ namespace ZalraRia.Tempest.Weather
         }
 
         /// <summary>
-        /// The personal override is cleared in every phase except Dormant, including the warning
+        /// The personal override is cleared in every phase except Idle, including the warning
         /// and clearing phases.
         /// </summary>
         public static bool ClearsPersonalOverride(TempestEvent e, double now, WeatherBiome biome)
         {
             return e != null && e.Affects(biome)
-                && Timeline.At(e, now).Phase != EventPhase.Dormant;
+                && Timeline.At(e, now).Phase != EventPhase.Idle;
         }
 
         /// <summary>

@@ -159,7 +159,7 @@ namespace ZalraRia.Tempest.Weather
                 || EnvironmentPlan.IsEventEnvironment(name)) return 1f;
             var baseName = SeasonalEnvironments.BaseName(name);
             var switched = WeatherSwitches.Find(baseName);
-            if (switched != null && switched.Group != WeatherGroup.None) return 1f;
+            if (switched != null && switched.Group != SwitchGroup.World) return 1f;
             return values.TryGetValue(name, out var exact)
                 ? exact
                 : values.TryGetValue(baseName, out var alike) ? alike : 1f;

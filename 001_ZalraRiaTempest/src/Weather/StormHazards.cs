@@ -42,7 +42,7 @@ namespace ZalraRia.Tempest.Weather
 
         public static HazardEffects Effects(bool startsFires, bool raining)
         {
-            return HazardEffects.StopsSleeping
+            return HazardEffects.Shock
                 | (startsFires && !raining ? HazardEffects.Burning : 0);
         }
 
