@@ -1,5 +1,5 @@
 using System;
-using ZalraRia.Meadworks.Crucible;
+using ZalraRia.Cyribex.Crucible;
 
 namespace ZalraRia.Tempest.Runtime
 {
@@ -13,15 +13,15 @@ namespace ZalraRia.Tempest.Runtime
         /// </summary>
         private static bool warned;
 
-        public static bool DisplaysWeather(MeadworksLog log)
+        public static bool DisplaysWeather(CyribexLog log)
         {
             try
             {
                 Func<bool> displaysWeather;
                 // Any resolve failure, a null delegate or a throwing delegate counts as not
                 // displaying, so Tempest keeps its own notices.
-                return ZalraRia.Meadworks.Crucible.Plugin.Services.Capabilities.TryResolve(
-                    "meadworks.cairn.weather_display", new Version(1, 0),
+                return ZalraRia.Cyribex.Crucible.Plugin.Services.Capabilities.TryResolve(
+                    "cyribex.cairn.weather_display", new Version(1, 0),
                     out displaysWeather) && displaysWeather != null && displaysWeather();
             }
             catch (Exception error)

@@ -131,7 +131,7 @@ namespace ZalraRia.Tempest.Runtime
             started = false;
             // Patches are removed before any module state is cleared so no patch runs against a
             // shut-down module.
-            try { harmony?.UnpatchSelf(); }
+            try { harmony?.UnpatchAll(harmony.Id); }
             catch (Exception exception) { log?.Warning("Tempest unpatch: " + exception.GetType().Name); }
             harmony = null;
             Action[] teardown =

@@ -60,7 +60,7 @@ namespace ZalraRia.Tempest.Runtime
             if (!Plugin.AllowsUi) return;
             TempestConfig settings = Plugin.Settings;
             Player player = Player.m_localPlayer;
-            if (settings == null || player == null || !TempestModules.Active(TempestModule.Badge))
+            if (settings == null || player == null || !TempestModules.Active(TempestModule.Events))
             {
                 Hide();
                 return;
@@ -222,10 +222,10 @@ namespace ZalraRia.Tempest.Runtime
         {
             switch (kind)
             {
-                case EventKind.Volcano: return KitGlyph.BadgeHazard;
-                case EventKind.Phenomenon: return KitGlyph.BadgeForecast;
-                case EventKind.SovereignStorm:
-                case EventKind.VoidStorm: return KitGlyph.BadgeStorm;
+                case EventKind.AshStorm: return KitGlyph.BadgeHazard;
+                case EventKind.MeteorShower: return KitGlyph.BadgeForecast;
+                case EventKind.Thunderstorm:
+                case EventKind.LightningStorm: return KitGlyph.BadgeStorm;
                 default: return KitGlyph.BadgeWeather;
             }
         }
@@ -242,7 +242,7 @@ namespace ZalraRia.Tempest.Runtime
                 return;
             }
             // The spawned sound is handed to TempestEffects, which tracks it.
-            try { TempestEffects.Track(UnityEngine.Object.Instantiate(prefab, at, Quaternion.identity)); }
+            try { TempestEffects.Track(UnityEngine.Object.Instantiate(prefab, at, Quaternion.identity), false); }
             catch (Exception ex) { log?.Warning("Warning sound failed: " + ex.GetType().Name); }
         }
 

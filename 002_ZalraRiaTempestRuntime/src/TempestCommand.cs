@@ -52,9 +52,9 @@ public sealed class TempestCommand(string name) : ConsoleCommand
             yield return TempestText.Text("cmd_inactive");
             yield break;
         }
-        // Override and override reset depend on the Personal module. Every other verb depends on
-        // the Weather module.
-        if (!TempestModules.Active(request.Verb is CommandVerb.Override or CommandVerb.OverrideReset ? Integration.TempestModule.Personal : Integration.TempestModule.Weather)) { yield return TempestText.Text("cmd_inactive"); yield break; }
+        // Override and override reset depend on the Override module. Every other verb depends on
+        // the Events module.
+        if (!TempestModules.Active(request.Verb is CommandVerb.Override or CommandVerb.OverrideReset ? Integration.TempestModule.Override : Integration.TempestModule.Events)) { yield return TempestText.Text("cmd_inactive"); yield break; }
         CommandRefusal refusal = CommandRules.Decide(
             request.Verb,
             Facts(),
@@ -63,12 +63,12 @@ public sealed class TempestCommand(string name) : ConsoleCommand
 
         if (refusal != CommandRefusal.None)
         {
-            yield return TempestText.Text(refusal == CommandRefusal.HeadlessNeedsAdmin ? "cmd_headless" : "cmd_cheat_off");
+            yield return TempestText.Text(refusal == CommandRefusal.Headless ? "cmd_headless" : "cmd_cheat_off");
             yield break;
         }
         // When the route says the server has authority, the request is only queued for sending.
         // The outcome is printed later, when TempestRemoteCommands.Tick sees the reply.
-        if (CommandRules.Route(request.Verb, Facts()) == CommandRoute.AuthoritativeServerRequest)
+        if (CommandRules.Route(request.Verb, Facts()) == CommandRoute.Remote)
         {
             TempestRemoteCommands.Send(request.Verb, request.Now, request.Dry);
             yield return TempestText.Text("cmd_sent");
@@ -84,8 +84,8 @@ public sealed class TempestCommand(string name) : ConsoleCommand
                 break;
             case CommandVerb.Blizzard:
             case CommandVerb.Storm:
-            case CommandVerb.Fog:
-            case CommandVerb.Ash:
+            case CommandVerb.DenseFog:
+            case CommandVerb.AshStorm:
             case CommandVerb.MeteorShower:
                 // The verbs in this group carry a kind, so the null-forgiving cast depends on the
                 // parser setting Kind for each of them.
@@ -120,7 +120,7 @@ public sealed class TempestCommand(string name) : ConsoleCommand
                     ? TempestText.Format("override_set", request.Environment) : TempestText.Format("override_unknown", request.Environment);
                 break;
             // Reset asks no cheat here, so a player can always clear their own sky once the
-            // Personal module is active.
+            // Override module is active.
             case CommandVerb.OverrideReset:
                 TempestSky.ResetPersonal();
                 yield return TempestText.Text("override_reset");
@@ -140,7 +140,7 @@ public sealed class TempestCommand(string name) : ConsoleCommand
             SchedulerOutcome.Started => TempestText.Format("cmd_started", Name(kind, dry)),
             SchedulerOutcome.Stopped => TempestText.Format("cmd_stopped", Name(kind, dry)),
             SchedulerOutcome.Busy => TempestText.Text("cmd_busy"),
-            SchedulerOutcome.NoBiome => TempestText.Format("cmd_no_biome", Name(kind, dry)),
+            SchedulerOutcome.Refused => TempestText.Format("cmd_no_biome", Name(kind, dry)),
             _ => TempestText.Text("cmd_nothing"),
         };
     }
@@ -155,9 +155,9 @@ public sealed class TempestCommand(string name) : ConsoleCommand
         ZNet net = ZNet.instance;
         if (net.IsServer())
         {
-            SessionKind kind = net.IsDedicated() ? SessionKind.DedicatedServer : Player.m_localPlayer != null && net.GetPeers().Count > 0 ? SessionKind.ListenServer : SessionKind.WorldHost;
-            return new SessionFacts(kind, ServerKind.Ordinary, true);
+            SessionKind kind = net.IsDedicated() ? SessionKind.DedicatedServer : Player.m_localPlayer != null && net.GetPeers().Count > 0 ? SessionKind.Host : SessionKind.SinglePlayer;
+            return new SessionFacts(kind, ServerKind.Tempest, true);
         }
-        return new SessionFacts(SessionKind.Client, ServerKind.Ordinary, ZalraRia.Cyribex.Crucible.Plugin.Session.IsAdmin);
+        return new SessionFacts(SessionKind.RemoteClient, ServerKind.Tempest, ZalraRia.Cyribex.Crucible.Plugin.Session.IsAdmin);
     }
 }

@@ -120,7 +120,7 @@ namespace ZalraRia.Tempest.Runtime
         public static MischiefCategory CategoryOf(TempestSetting cheat)
         {
             // Any cheat category other than Server counts as a client setting.
-            return TempestSettings.CategoryOf(cheat) == CheatCategory.Server
+            return TempestSettings.CategoryOf(cheat) == CheatCategory.World
                 ? MischiefCategory.ServerSettings
                 : MischiefCategory.ClientSettings;
         }
@@ -171,9 +171,9 @@ namespace ZalraRia.Tempest.Runtime
             return TempestSettings.Rules(
                 Get(s.Enabled), Get(s.BlizzardChance), Get(s.StormChance), Get(s.MinimumDays),
                 Get(s.WarningSeconds), Get(s.ActiveMinSeconds), Get(s.ActiveMaxSeconds),
-                Biomes(s.BlizzardBiomes, EventKind.Blizzard), Biomes(s.StormBiomes, EventKind.Storm),
+                Biomes(s.BlizzardBiomes, EventKind.Blizzard), Biomes(s.StormBiomes, EventKind.Thunderstorm),
                 Get(s.DryStormChance),
-                Get(s.FogChance), Biomes(s.FogBiomes, EventKind.Fog),
+                Get(s.FogChance), Biomes(s.FogBiomes, EventKind.DenseFog),
                 Get(s.AshStormChance), Biomes(s.AshStormBiomes, EventKind.AshStorm),
                 Get(s.MeteorShowerChance), Biomes(s.MeteorShowerBiomes, EventKind.MeteorShower));
         }

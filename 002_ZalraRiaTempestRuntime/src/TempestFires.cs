@@ -44,7 +44,7 @@ namespace ZalraRia.Tempest.Runtime
                         Collider collider = Hits[i];
                         if (collider == null) continue;
                         StrikeTarget kind = Classify(collider);
-                        if (kind != StrikeTarget.TreeOrLog) continue;
+                        if (kind != StrikeTarget.Tree) continue;
                         Vector3 point = collider.ClosestPointOnBounds(at);
                         // For a point at the strike's own position the direction would be zero, so
                         // up is used.
@@ -83,11 +83,11 @@ namespace ZalraRia.Tempest.Runtime
         }
         private static StrikeTarget Classify(Collider collider)
         {
-            if (collider.GetComponentInParent<Piece>() != null) return StrikeTarget.BuiltObject;
+            if (collider.GetComponentInParent<Piece>() != null) return StrikeTarget.Piece;
             Character character = collider.GetComponentInParent<Character>();
             if (character != null) return character.IsPlayer() ? StrikeTarget.Player : StrikeTarget.Creature;
-            if (collider.GetComponentInParent<TreeBase>() != null || collider.GetComponentInParent<TreeLog>() != null) return StrikeTarget.TreeOrLog;
-            return StrikeTarget.Free;
+            if (collider.GetComponentInParent<TreeBase>() != null || collider.GetComponentInParent<TreeLog>() != null) return StrikeTarget.Tree;
+            return StrikeTarget.Other;
         }
 
         /// <summary>

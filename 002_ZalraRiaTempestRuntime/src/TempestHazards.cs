@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using ZalraRia.Meadworks.Crucible;
+using ZalraRia.Cyribex.Crucible;
 using ZalraRia.Tempest.Config;
 using ZalraRia.Tempest.Events;
 using ZalraRia.Tempest.Integration;
@@ -34,9 +34,9 @@ namespace ZalraRia.Tempest.Runtime
         private static double last = -1d;
         private static double ashLast = -1d;
 
-        private static MeadworksLog log;
+        private static CyribexLog log;
 
-        internal static void Initialize(MeadworksLog logger)
+        internal static void Initialize(CyribexLog logger)
         {
             log = logger;
         }
@@ -73,7 +73,7 @@ namespace ZalraRia.Tempest.Runtime
             double now = TempestWorld.Now;
             TempestEvent current = TempestWorld.Current;
             EffectSettings effects = TempestSettings.Effects;
-            bool enabled = settings.Get(effects.HazardsAffectPlayers) && TempestModules.Active(TempestModule.World)
+            bool enabled = settings.Get(effects.HazardsAffectPlayers) && TempestModules.Active(TempestModule.Events)
                 && !TempestWorld.LocalInVanillaEvent;
 
             // Burning started by ash is removed once the ash ends, but only if this code started

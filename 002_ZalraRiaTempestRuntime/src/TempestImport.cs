@@ -55,7 +55,7 @@ namespace ZalraRia.Tempest.Runtime
             if (!Available) return TempestText.Text("import_unavailable");
             // Only a config scope that may edit the host settings can import. Otherwise the filter
             // is set by the server.
-            if (!CyribexConfig.CanEdit(ConfigScope.Host)) return TempestText.Text("import_host_only");
+            if (!CyribexConfig.CanEdit(ConfigScope.ServerAuthoritative)) return TempestText.Text("import_host_only");
             ImportPlan plan = Preview();
             // Even without apply, Preview writes the report file, so the user can read it before
             // importing.
@@ -77,7 +77,7 @@ namespace ZalraRia.Tempest.Runtime
         {
             // Imports always need a backup, and the backup is made before any value changes.
             if (!backup) throw new InvalidOperationException("Tempest import requires a backup.");
-            if (!CyribexConfig.CanEdit(ConfigScope.Host)) throw new InvalidOperationException("The weather filter is set by the server.");
+            if (!CyribexConfig.CanEdit(ConfigScope.ServerAuthoritative)) throw new InvalidOperationException("The weather filter is set by the server.");
             CyribexConversion.Target(config).Backup();
             bool deferred = config.SaveOnConfigSet;
             // Saving on each set is turned off so that all imported values, and the marker, are

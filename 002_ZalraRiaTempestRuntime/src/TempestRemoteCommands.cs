@@ -84,7 +84,7 @@ public static class TempestRemoteCommands
                     global::Console.instance?.Print(TempestText.Text("cmd_dry_unsupported"));
                     // The resend is a new entry in the list, so it is not reported until a later
                     // tick.
-                    Send(entry.Request with { Dry = false });
+                    Send(new RemoteCommand.Request(entry.Request.Verb, entry.Request.Now));
                     continue;
                 }
                 EventKind? shown = TempestWorld.Current?.Kind;
@@ -127,14 +127,14 @@ public static class TempestRemoteCommands
     }
 
     /// <summary>
-    /// Runs on the receiving side. A request is refused unless the Weather module is active there
+    /// Runs on the receiving side. A request is refused unless the Events module is active there
     /// with authority, the cheat setting is on, and the sender's admin state and mischief policy
     /// allow it. Refusals are logged with the sender id.
     /// </summary>
     static OperationExecution<RemoteCommand.Reply> Apply(AuthorityContext context, RemoteCommand.Request request)
     {
         TempestConfig? settings = Plugin.Settings;
-        bool active = settings != null && TempestWorld.IsAuthority && TempestModules.Active(Integration.TempestModule.Weather);
+        bool active = settings != null && TempestWorld.IsAuthority && TempestModules.Active(Integration.TempestModule.Events);
         bool cheatsOn = settings != null && ((ConfigEntry<bool>)settings.Entry(TempestSettings.Cheats.WeatherCommands)).Value;
         // A local sender is decided by the session's policy, a remote one by its peer's.
         bool allowed = context.IsLocal

@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using ZalraRia.Meadworks.Crucible;
+using ZalraRia.Cyribex.Crucible;
 using ZalraRia.Tempest.Config;
 using ZalraRia.Tempest.Integration;
 using ZalraRia.Tempest.Weather;
@@ -19,7 +19,7 @@ namespace ZalraRia.Tempest.Runtime
         /// Each missing environment is warned about once per session, not on every retry.
         /// </summary>
         private static readonly HashSet<string> Warned = new HashSet<string>();
-        private static MeadworksLog log;
+        private static CyribexLog log;
         private static float nextRetry;
         private static string lastWanted;
         private static string personal;
@@ -28,7 +28,7 @@ namespace ZalraRia.Tempest.Runtime
 
         public static string Applying { get; private set; }
 
-        public static void Initialize(MeadworksLog logger)
+        public static void Initialize(CyribexLog logger)
         {
             log = logger;
         }
@@ -96,13 +96,13 @@ namespace ZalraRia.Tempest.Runtime
                 return;
             }
 
-            if (!TempestModules.Active(TempestModule.Sky) || !settings.Get(TempestSettings.Cheats.PersonalOverride))
+            if (!TempestModules.Active(TempestModule.Override) || !settings.Get(TempestSettings.Cheats.PersonalOverride))
             {
                 ResetPersonal();
                 return;
             }
 
-            if (TempestModules.Active(TempestModule.World)
+            if (TempestModules.Active(TempestModule.Events)
                 && EnvironmentPlan.ClearsPersonalOverride(TempestWorld.Current, TempestWorld.Now, TempestWorld.LocalBiome))
             {
                 ResetPersonal();
@@ -154,10 +154,10 @@ namespace ZalraRia.Tempest.Runtime
                 clone.m_name = name;
                 foreach (var style in EnvironmentPlan.Styles(name))
                 {
-                    if (style == EnvironmentPlan.CloneStyle.NoRain) MakeDry(clone);
+                    if (style == EnvironmentPlan.CloneStyle.Dry) MakeDry(clone);
                     else if (style == EnvironmentPlan.CloneStyle.DenseFog) MakeDense(clone);
                     else if (style == EnvironmentPlan.CloneStyle.Whiteout) MakeWhiteout(clone);
-                    else if (style == EnvironmentPlan.CloneStyle.Visibility) KeepVisuals(clone, name);
+                    else if (style == EnvironmentPlan.CloneStyle.VisualOnly) KeepVisuals(clone, name);
                 }
 
                 envMan.AppendEnvironment(clone);
@@ -295,7 +295,7 @@ namespace ZalraRia.Tempest.Runtime
                 // An override from elsewhere or a forced environment wins, and the event sky is
                 // not applied.
                 if (!string.IsNullOrEmpty(__result) || !string.IsNullOrEmpty(__instance.m_forceEnv)) return;
-                if (!TempestModules.Active(TempestModule.World) || Player.m_localPlayer == null) return;
+                if (!TempestModules.Active(TempestModule.Events) || Player.m_localPlayer == null) return;
 
                 string wanted = EnvironmentPlan.For(TempestWorld.Current, TempestWorld.Now, TempestWorld.LocalBiome, false);
                 wanted = TempestSeasons.EventEnvironment(wanted,

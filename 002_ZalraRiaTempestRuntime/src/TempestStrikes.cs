@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using ZalraRia.Meadworks.Crucible;
+using ZalraRia.Cyribex.Crucible;
 using ZalraRia.Tempest.Config;
 using ZalraRia.Tempest.Events;
 using ZalraRia.Tempest.Integration;
@@ -56,9 +56,9 @@ namespace ZalraRia.Tempest.Runtime
         static ZRoutedRpc registeredOn;
         static int plannedSerial;
         static bool warnedPrefab;
-        static MeadworksLog log;
+        static CyribexLog log;
 
-        public static void Initialize(MeadworksLog logger)
+        public static void Initialize(CyribexLog logger)
         {
             log = logger;
             TempestHazards.Initialize(logger);
@@ -118,7 +118,7 @@ namespace ZalraRia.Tempest.Runtime
             TempestEvent current = TempestWorld.Current;
             double now = TempestWorld.Now;
             if (settings == null || current == null || !EventKinds.Strikes(current.Kind) ||
-                !TempestModules.Active(TempestModule.Lightning) || ZDOMan.instance == null)
+                !TempestModules.Active(TempestModule.Events) || ZDOMan.instance == null)
             {
                 // Keeping planned at now while idle means a later start does not catch up the idle
                 // time.
@@ -172,7 +172,7 @@ namespace ZalraRia.Tempest.Runtime
         {
             WorldGenerator generator = WorldGenerator.instance;
             // Players outside the event's biomes, or inside a vanilla event, get no orders.
-            if (generator == null || !e.Affects(generator.GetBiome(at))) return;
+            if (generator == null || !e.Affects((WeatherBiome)generator.GetBiome(at))) return;
             if (TempestWorld.InVanillaEvent(at)) return;
             foreach (StrikeOrder order in StrikeOrders.Plan(e, uid, at.x, at.z, perMinute, damage, effects,
                 from, to, spared))
@@ -253,8 +253,8 @@ namespace ZalraRia.Tempest.Runtime
             {
                 // Orders are dropped when lightning is off or the order did not come from the
                 // authority.
-                if (!TempestModules.Active(TempestModule.Lightning) || !FromAuthority(sender) ||
-                    !StrikeOrder.TryDecode(text, ref order))
+                if (!TempestModules.Active(TempestModule.Events) || !FromAuthority(sender) ||
+                    !StrikeOrder.TryDecode(text, out order))
                 {
                     return;
                 }
@@ -265,7 +265,7 @@ namespace ZalraRia.Tempest.Runtime
                 bool otherPlane = (EnvMan.instance != null && !string.IsNullOrEmpty(EnvMan.instance.m_forceEnv)) ||
                                   local.InInterior();
                 if (StrikeOrders.Accept(order, TempestWorld.Current, ZRoutedRpc.instance.m_id, TempestWorld.Now, otherPlane) !=
-                    StrikeVerdict.Execute) return;
+                    StrikeVerdict.Accepted) return;
                 // The id is spent only after the order has passed every check.
                 if (!Ledger.Admit(order.Id)) return;
                 Vector3 at = new Vector3(order.X, 0f, order.Z);
@@ -303,9 +303,9 @@ namespace ZalraRia.Tempest.Runtime
                 // Each pending strike is checked again every tick. It is dropped, even before it
                 // is due, once the player enters an interior, forced weather or a vanilla event,
                 // or the order stops being accepted.
-                if (local == null || !TempestModules.Active(TempestModule.Lightning) ||
+                if (local == null || !TempestModules.Active(TempestModule.Events) ||
                     StrikeOrders.Accept(order, TempestWorld.Current, ZRoutedRpc.instance.m_id, TempestWorld.Now, otherPlane) !=
-                    StrikeVerdict.Execute)
+                    StrikeVerdict.Accepted)
                 {
                     Pending.RemoveAt(i);   // the event ended under the telegraph
                     continue;
@@ -355,13 +355,13 @@ namespace ZalraRia.Tempest.Runtime
                     ? new HitData.DamageTypes { m_blunt = damage.shock, m_fire = damage.heat }
                     : new HitData.DamageTypes { m_lightning = damage.shock, m_fire = damage.heat };
                 // No hiss where nothing may burn; the explosion stays sky and thunder.
-                if ((effects & StrikeEffects.Fire) == 0) blast.m_spawnOnHitTerrain = null;
+                if ((effects & StrikeEffects.StartsFires) == 0) blast.m_spawnOnHitTerrain = null;
                 // Clearing the per-level bonus keeps the damage exactly as set here.
                 blast.m_damagePerLevel = default;
                 // Only blasts without their own collider give the fire radius.
                 if (blast.m_useCollider == null) lethal = Mathf.Max(lethal, blast.m_radius);
             }
-            if ((effects & StrikeEffects.Fire) != 0)
+            if ((effects & StrikeEffects.StartsFires) != 0)
                 TempestFires.Ignite(at, lethal, effects);
         }
 
@@ -459,8 +459,8 @@ namespace ZalraRia.Tempest.Runtime
                 if (creature != null) return creature.IsPlayer() ? StrikeTarget.Player : StrikeTarget.Creature;
                 // Logs count as trees so the tree setting covers them.
                 if (hit.GetComponent<TreeBase>() != null || hit.GetComponent<TreeLog>() != null) return StrikeTarget.Tree;
-                if (hit.GetComponent<Piece>() != null) return StrikeTarget.Object;
-                return StrikeTarget.Terrain;
+                if (hit.GetComponent<Piece>() != null) return StrikeTarget.Piece;
+                return StrikeTarget.Other;
             }
         }
 

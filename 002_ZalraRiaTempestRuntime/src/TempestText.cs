@@ -64,7 +64,7 @@ namespace ZalraRia.Tempest.Runtime
                 case NoticeRoute.Log:
                     log.Info(text);
                     return;
-                case NoticeRoute.HudLog:
+                case NoticeRoute.Journal:
                     MessageHud.instance.AddLog(text);
                     return;
                 case NoticeRoute.Kit:

@@ -1,6 +1,6 @@
 using System;
 using BepInEx.Configuration;
-using ZalraRia.Meadworks.Crucible;
+using ZalraRia.Cyribex.Crucible;
 using ZalraRia.Tempest.Config;
 using ZalraRia.Tempest.Events;
 using ZalraRia.Tempest.Integration;
@@ -28,10 +28,10 @@ namespace ZalraRia.Tempest.Runtime
         private static string lastMark;
         private static string lastExtended;
         private static int seenSerial;
-        private static EventPhase seenPhase = EventPhase.Clear;
+        private static EventPhase seenPhase = EventPhase.Idle;
         private static bool seenAffected;
         private static long world;
-        private static MeadworksLog log;
+        private static CyribexLog log;
         private static ConfigEntry<string> fallback;
         private static WorldSettingBinding binding;
         private static ConfigEntry<string> dryFallback;
@@ -40,10 +40,10 @@ namespace ZalraRia.Tempest.Runtime
         private static WorldSettingBinding extendedBinding;
 
         /// <summary>
-        /// Starts as the text key for Clear so an end notice always has a kind to name, even before
-        /// any event was seen.
+        /// Starts as the first kind's text key so an end notice always has a kind to name, even
+        /// before any event was seen; it is only shown after an event was seen.
         /// </summary>
-        private static string LastKind { get; set; } = TempestTextKeys.Kind(EventKind.Clear);
+        private static string LastKind { get; set; } = TempestTextKeys.Kind(default(EventKind));
 
         public static ScheduleState State { get { return state; } }
         public static TempestEvent Current { get { return state.Current; } }
@@ -99,26 +99,26 @@ namespace ZalraRia.Tempest.Runtime
 
         // ---- lifecycle ------------------------------------------------------------------
 
-        public static void Initialize(MeadworksLog logger, ConfigFile config)
+        public static void Initialize(CyribexLog logger, ConfigFile config)
         {
             log = logger;
-            fallback = MeadworksConfig.BindHidden(config, "World", "Event Record", string.Empty,
+            fallback = CyribexConfig.BindHidden(config, "World", "Event Record", string.Empty,
                 "Managed by Tempest: required fallback of the guarded world key mw.tempest.event; "
                 + "the shared event lives in the world.",
-                owner: ConfigScope.Server);
-            binding = MeadworksWorldSettings.Register("com.meadworks.tempest", "mw.tempest.event", fallback,
+                owner: ConfigScope.ServerAuthoritative);
+            binding = CyribexWorldSettings.Register("com.cyribex.tempest", "mw.tempest.event", fallback,
                 EventRecord.Canonical);
-            dryFallback = MeadworksConfig.BindHidden(config, "World", "Lightning Storm Mark", string.Empty,
+            dryFallback = CyribexConfig.BindHidden(config, "World", "Lightning Storm Mark", string.Empty,
                 "Managed by Tempest: required fallback of the guarded world key mw.tempest.lightningstorm; "
                 + "the lightning storm flag lives in the world.",
-                owner: ConfigScope.Server);
-            dryBinding = MeadworksWorldSettings.Register("com.meadworks.tempest", "mw.tempest.lightningstorm", dryFallback,
+                owner: ConfigScope.ServerAuthoritative);
+            dryBinding = CyribexWorldSettings.Register("com.cyribex.tempest", "mw.tempest.lightningstorm", dryFallback,
                 DryMark.Canonical);
-            extendedFallback = MeadworksConfig.BindHidden(config, "World", "Extended Event Record", string.Empty,
+            extendedFallback = CyribexConfig.BindHidden(config, "World", "Extended Event Record", string.Empty,
                 "Managed by Tempest: required fallback of the guarded world key mw.tempest.extended; "
                 + "Dense Fog, Ash Storm and Meteor Shower live in the world.",
-                owner: ConfigScope.Server);
-            extendedBinding = MeadworksWorldSettings.Register("com.meadworks.tempest", "mw.tempest.extended", extendedFallback,
+                owner: ConfigScope.ServerAuthoritative);
+            extendedBinding = CyribexWorldSettings.Register("com.cyribex.tempest", "mw.tempest.extended", extendedFallback,
                 ExtendedRecord.Canonical);
         }
 
@@ -164,7 +164,7 @@ namespace ZalraRia.Tempest.Runtime
                 {
                     log?.Info("Weather event started: " + result.State.Current);
                 }
-                else if (result.Outcome == SchedulerOutcome.Expired || result.Outcome == SchedulerOutcome.Canceled)
+                else if (result.Outcome == SchedulerOutcome.Finished || result.Outcome == SchedulerOutcome.Stopped)
                 {
                     log?.Info("Weather event ended (" + result.Outcome + ").");
                 }
@@ -187,7 +187,7 @@ namespace ZalraRia.Tempest.Runtime
             var settings = Plugin.Settings;
             if (settings == null || !IsAuthority || ZoneSystem.instance == null)
             {
-                return SchedulerOutcome.Absent;
+                return SchedulerOutcome.None;
             }
             Read();
             // Folds the high and low 32 bits of the UTC tick count into one int, so the serial
@@ -207,11 +207,11 @@ namespace ZalraRia.Tempest.Runtime
         /// <summary>Stop the event being run by the shared schedule, reporting what it was for a farewell.</summary>
         public static SchedulerOutcome Stop(out EventKind kind, out bool dry)
         {
-            kind = EventKind.Clear;
+            kind = default;
             dry = false;
             if (Plugin.Settings == null || !IsAuthority || ZoneSystem.instance == null)
             {
-                return SchedulerOutcome.Absent;
+                return SchedulerOutcome.None;
             }
             Read();
             if (state.Current != null)
@@ -220,7 +220,7 @@ namespace ZalraRia.Tempest.Runtime
                 dry = state.Current.Dry;
             }
             var result = Scheduler.Stop(state, Now);
-            if (result.Outcome == SchedulerOutcome.Canceled)
+            if (result.Outcome == SchedulerOutcome.Stopped)
             {
                 Write(result.State);
                 log?.Info("Weather event stopped by command.");
@@ -251,7 +251,7 @@ namespace ZalraRia.Tempest.Runtime
             lastMark = null;
             lastExtended = null;
             seenSerial = 0;
-            seenPhase = EventPhase.Clear;
+            seenPhase = EventPhase.Idle;
             seenAffected = false;
             world = 0L;
         }
@@ -431,10 +431,10 @@ namespace ZalraRia.Tempest.Runtime
 
             var current = state.Current;
             var time = Now;
-            var phase = current == null ? EventPhase.Clear : Timeline.At(current, time).Phase;
+            var phase = current == null ? EventPhase.Idle : Timeline.At(current, time).Phase;
             var serial = current != null ? current.Serial : 0;
             var insideRaid = LocalInVanillaEvent;
-            var affected = current != null && phase != EventPhase.Clear && !insideRaid
+            var affected = current != null && phase != EventPhase.Idle && !insideRaid
                 && current.Affects(LocalBiome);
 
             // Within the same event and phase no notice is repeated, but being affected once
@@ -448,8 +448,8 @@ namespace ZalraRia.Tempest.Runtime
             var ending = seenAffected;
             // An end is reported only for an event the player was affected by, and only when the
             // serial changes or the phase drops to Clear.
-            var ended = seenSerial != 0 && seenPhase != EventPhase.Clear
-                && (serial != seenSerial || phase == EventPhase.Clear) && ending ? LastKind : null;
+            var ended = seenSerial != 0 && seenPhase != EventPhase.Idle
+                && (serial != seenSerial || phase == EventPhase.Idle) && ending ? LastKind : null;
 
             // Seen values update before the early returns below, so a notice suppressed by a raid
             // or a setting is not shown late.
@@ -477,7 +477,7 @@ namespace ZalraRia.Tempest.Runtime
             }
 
             // A new event replacing an old one shows its start, not the old end.
-            if (ended != null && phase == EventPhase.Clear)
+            if (ended != null && phase == EventPhase.Idle)
             {
                 TempestText.Centre(TempestText.Format("event_ended", TempestText.Text(ended)), log);
             }
