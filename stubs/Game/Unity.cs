@@ -33,12 +33,16 @@ namespace UnityEngine
                 made.transform.position = position;
                 made.name = prefab.name + "(Clone)";
                 made.Spawned();
+                OnSpawned?.Invoke(made);
                 return made as T;
             }
             throw new NotSupportedException("Only game objects are instantiated.");
         }
 
         public static T Instantiate<T>(T original) where T : Object => Instantiate(original, Vector3.zero, Quaternion.identity);
+
+        /// <summary>Told of every object made from a prefab.</summary>
+        public static Action<GameObject> OnSpawned;
 
         public static void Destroy(Object target)
         {
@@ -58,13 +62,16 @@ namespace UnityEngine
         internal bool template;
         public static readonly List<GameObject> Live = new List<GameObject>();
 
-        public GameObject(string name = "GameObject", params Type[] types)
+        public GameObject(string name = "GameObject", params Type[] types) : this(false, name, types) { }
+
+        GameObject(bool template, string name, Type[] types)
         {
             this.name = name;
+            this.template = template;
             bool rect = types != null && types.Contains(typeof(RectTransform));
             components.Add(rect ? new RectTransform() : new Transform());
             components[0].gameObject = this;
-            Live.Add(this);
+            if (!template) Live.Add(this);
             foreach (Type type in types ?? Type.EmptyTypes)
                 if (type != typeof(Transform) && type != typeof(RectTransform)) AddComponent(type);
         }
@@ -76,14 +83,15 @@ namespace UnityEngine
 
         public void SetActive(bool value) => activeSelf = value;
 
-        /// <summary>Makes this object a prefab: out of the world and the player loop, copied by
-        /// Instantiate.</summary>
-        public GameObject AsPrefab()
+        /// <summary>A prefab: out of the world and the player loop, copied by Instantiate.</summary>
+        public static GameObject Prefab(string name, params Type[] types) => new GameObject(true, name, types);
+
+        /// <summary>A prefab's child, itself part of the prefab.</summary>
+        public GameObject Child(string childName, params Type[] types)
         {
-            template = true;
-            Live.Remove(this);
-            foreach (Transform child in transform.children) child.gameObject.AsPrefab();
-            return this;
+            var child = new GameObject(template, childName, types);
+            child.transform.SetParent(transform, false);
+            return child;
         }
 
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
@@ -398,7 +406,7 @@ namespace UnityEngine
 
     public static class LayerMask
     {
-        public static readonly string[] Names = { "Default", "static_solid", "Default_small", "piece", "piece_nonsolid", "terrain", "character", "vehicle" };
+        public static readonly string[] Names = { "Default", "static_solid", "Default_small", "piece", "piece_nonsolid", "terrain", "character", "vehicle", "effect" };
         public static int GetMask(params string[] layerNames)
         {
             int mask = 0;

@@ -1,0 +1,109 @@
+// The example host: does the game's part for Tempest from a terminal. It loads the plugins in the
+// loader stand-in, opens a world and reads host lines from standard input; everything shown goes
+// to standard output, a line each.
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using BepInEx.Bootstrap;
+using UnityEngine;
+
+namespace Tempest.Example;
+
+public static class Program
+{
+    const string Usage = "usage: Tempest.Example [--world NAME] [--dir GAMEFOLDER]";
+
+    public static int Main(string[] args)
+    {
+        string world = "Tempest", dir = Path.Combine(Directory.GetCurrentDirectory(), "run");
+        for (int i = 0; i < args.Length; i++)
+        {
+            string value = i + 1 < args.Length ? args[i + 1] : null;
+            switch (args[i])
+            {
+                case "--world": world = value; i++; break;
+                case "--dir": dir = Path.GetFullPath(value); i++; break;
+                default: System.Console.Error.WriteLine(Usage); return 2;
+            }
+        }
+        GameOutput.Sink = line => { System.Console.Out.WriteLine(line); System.Console.Out.Flush(); };
+        GameSession.Load(dir, Plugins());
+        GameSession.Open(world, GameRole.SinglePlayer);
+        string line;
+        while ((line = System.Console.In.ReadLine()) != null)
+        {
+            if (!Run(line.Trim())) break;
+        }
+        GameSession.Quit();
+        return 0;
+    }
+
+    static IEnumerable<Type> Plugins() => new[]
+    {
+        typeof(Jotunn.Main), typeof(ZalraRia.Cyribex.Crucible.Plugin), typeof(ZalraRia.Cyribex.Crucible.UI.CrucibleUiPlugin),
+        typeof(ZalraRia.Tempest.Runtime.Plugin),
+    };
+
+    /// <summary>One host line; false to quit.</summary>
+    public static bool Run(string line)
+    {
+        string[] words = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+        if (words.Length == 0 || words[0].StartsWith('#')) return true;
+        Player player = Player.m_localPlayer;
+        switch (words[0].ToLowerInvariant())
+        {
+            case "quit":
+                return false;
+            case "wait":
+                GameSession.Wait(Number(words, 1, 1));
+                break;
+            case "biome":
+                if (words.Length < 2 || !Enum.TryParse(words[1], true, out Heightmap.Biome biome) || biome == Heightmap.Biome.None) { Say("biome: one of " + string.Join(", ", WorldGenerator.Strips)); break; }
+                GameSession.MoveTo(WorldGenerator.CentreOf(biome));
+                break;
+            case "goto":
+                GameSession.MoveTo(new Vector3(Number(words, 1, 0), Number(words, 3, 0), Number(words, 2, 0)));
+                break;
+            case "hud":
+                var shown = ZalraRia.Cyribex.Crucible.UI.KitHudPanel.All.Where(p => p.Visible).ToList();
+                if (shown.Count == 0) Say("[hud] nothing shown");
+                foreach (var panel in shown) Say("[hud] " + panel.Id + ": " + panel.Describe());
+                break;
+            case "reload":
+                Chainloader.PluginInfos[ZalraRia.Tempest.Runtime.Plugin.Guid].Instance.Config.Reload();
+                Say("[host] settings file reloaded");
+                break;
+            case "env":
+                Say("[env] now " + (EnvMan.instance?.GetCurrentEnvironment()?.m_name ?? "none"));
+                break;
+            case "window":
+                Windows.Inventory = words.Length > 1 && words[1] == "open";
+                Say("[host] inventory window " + (Windows.Inventory ? "open" : "closed"));
+                break;
+            case "raid":
+                bool start = words.Length > 1 && words[1] == "start" && player != null;
+                RandEventSystem.instance?.SetRandomEvent(start ? new RandomEvent { m_name = "army_eikthyr", m_pos = player.transform.position } : null);
+                break;
+            case "player":
+                if (player == null) { Say("[player] none"); break; }
+                Say("[player] at " + player.transform.position + " in " + player.GetCurrentBiome() + ", health " + player.m_health.ToString("0.#", CultureInfo.InvariantCulture)
+                    + ", effects: " + (player.GetSEMan().Effects.Count == 0 ? "none" : string.Join(", ", player.GetSEMan().Effects)));
+                break;
+            case "help":
+                Say("[host] tempest ... | wait SECONDS | biome NAME | goto X Z [Y] | hud | reload | env | window open|close | raid start|stop | player | quit");
+                break;
+            default:
+                if (global::Console.instance != null) global::Console.instance.TryRunCommand(line);
+                else Say("[host] no console on this process");
+                break;
+        }
+        return true;
+    }
+
+    static float Number(string[] words, int index, float fallback) =>
+        index < words.Length && float.TryParse(words[index], NumberStyles.Float, CultureInfo.InvariantCulture, out float v) ? v : fallback;
+
+    static void Say(string text) => GameOutput.Line(text);
+}
