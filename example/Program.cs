@@ -13,11 +13,18 @@ namespace Tempest.Example;
 
 public static class Program
 {
-    const string Usage = "usage: Tempest.Example [--world NAME] [--dir GAMEFOLDER]";
+    const string Usage = "usage: Tempest.Example [--world NAME] [--dir GAMEFOLDER] [--mods NAME,NAME...]";
+
+    /// <summary>The other mods the loader can be told to load, by the name given to --mods.</summary>
+    static readonly Dictionary<string, Type> Mods = new(StringComparer.OrdinalIgnoreCase)
+    {
+        ["wildweather"] = typeof(Mods.WildWeather), ["nofogbruh"] = typeof(Mods.NoFogBruh), ["admintool"] = typeof(Mods.AdminTool),
+    };
 
     public static int Main(string[] args)
     {
         string world = "Tempest", dir = Path.Combine(Directory.GetCurrentDirectory(), "run");
+        var mods = new List<Type>();
         for (int i = 0; i < args.Length; i++)
         {
             string value = i + 1 < args.Length ? args[i + 1] : null;
@@ -25,11 +32,19 @@ public static class Program
             {
                 case "--world": world = value; i++; break;
                 case "--dir": dir = Path.GetFullPath(value); i++; break;
+                case "--mods":
+                    foreach (string name in (value ?? "").Split(',', StringSplitOptions.RemoveEmptyEntries))
+                    {
+                        if (!Mods.TryGetValue(name, out Type mod)) { System.Console.Error.WriteLine("unknown mod " + name + "; known: " + string.Join(", ", Mods.Keys)); return 2; }
+                        mods.Add(mod);
+                    }
+                    i++;
+                    break;
                 default: System.Console.Error.WriteLine(Usage); return 2;
             }
         }
         GameOutput.Sink = line => { System.Console.Out.WriteLine(line); System.Console.Out.Flush(); };
-        GameSession.Load(dir, Plugins());
+        GameSession.Load(dir, Plugins().Concat(mods));
         GameSession.Open(world, GameRole.SinglePlayer);
         string line;
         while ((line = System.Console.In.ReadLine()) != null)
