@@ -19,6 +19,7 @@ public static class Program
     static readonly Dictionary<string, Type> Mods = new(StringComparer.OrdinalIgnoreCase)
     {
         ["wildweather"] = typeof(Mods.WildWeather), ["nofogbruh"] = typeof(Mods.NoFogBruh), ["admintool"] = typeof(Mods.AdminTool),
+        ["seasons"] = typeof(Mods.Solstice),
     };
 
     public static int Main(string[] args)
@@ -91,7 +92,26 @@ public static class Program
                 Say("[host] settings file reloaded");
                 break;
             case "env":
-                Say("[env] now " + (EnvMan.instance?.GetCurrentEnvironment()?.m_name ?? "none"));
+                Say("[env] now " + (EnvMan.instance?.GetCurrentEnvironment()?.m_name ?? "none")
+                    + (string.IsNullOrEmpty(EnvMan.instance?.m_debugEnv) ? "" : ", debug " + EnvMan.instance.m_debugEnv)
+                    + (string.IsNullOrEmpty(EnvMan.instance?.m_forceEnv) ? "" : ", forced " + EnvMan.instance.m_forceEnv));
+                break;
+            case "weathers":
+                if (EnvMan.instance == null || player == null) { Say("[env] no weather here"); break; }
+                Say("[env] choices in " + player.GetCurrentBiome() + ": " + string.Join(", ", (EnvMan.instance.GetAvailableEnvironments(new BiomeSector(player.GetCurrentBiome())) ?? new List<EnvEntry>())
+                    .Select(e => e.m_environment + " " + e.m_weight.ToString("0.##", CultureInfo.InvariantCulture))));
+                break;
+            case "force":
+                EnvMan.instance?.SetForceEnvironment(words.Length > 1 ? string.Join(" ", words.Skip(1)) : "");
+                break;
+            case "debugenv":
+                if (EnvMan.instance == null) break;
+                EnvMan.instance.m_debugEnv = words.Length > 1 ? string.Join(" ", words.Skip(1)) : "";
+                Say("[host] debug environment " + (EnvMan.instance.m_debugEnv.Length == 0 ? "off" : EnvMan.instance.m_debugEnv));
+                break;
+            case "season":
+                int season = (int)Number(words, 1, -1);
+                Say(global::Mods.Solstice.SetSeason(season) ? "[host] season set to " + season : "[host] season 0-3 (spring, summer, fall, winter), with --mods seasons");
                 break;
             case "window":
                 Windows.Inventory = words.Length > 1 && words[1] == "open";
@@ -107,7 +127,7 @@ public static class Program
                     + ", effects: " + (player.GetSEMan().Effects.Count == 0 ? "none" : string.Join(", ", player.GetSEMan().Effects)));
                 break;
             case "help":
-                Say("[host] tempest ... | wait SECONDS | biome NAME | goto X Z [Y] | hud | reload | env | window open|close | raid start|stop | player | quit");
+                Say("[host] tempest ... | wait SECONDS | biome NAME | goto X Z [Y] | hud | reload | env | weathers | force ENV | debugenv ENV | season N | window open|close | raid start|stop | player | quit");
                 break;
             default:
                 if (global::Console.instance != null) global::Console.instance.TryRunCommand(line);
