@@ -59,6 +59,7 @@ namespace ZalraRia.Cyribex.Crucible
             Settings = Config;
             Services = new CrucibleServices();
             CyribexMischief.Bind(Config);
+            CrucibleNetwork.Start();
             IsReady = true;
             Logger.LogInfo("Crucible ready.");
         }
@@ -71,6 +72,7 @@ namespace ZalraRia.Cyribex.Crucible
 
         private void OnDestroy()
         {
+            CrucibleNetwork.Stop();
             IsReady = false;
             Services = null;
         }

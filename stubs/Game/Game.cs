@@ -167,6 +167,14 @@ public class ZNet : MonoBehaviour
     void Update()
     {
         if (m_isServer) m_netTime += Time.deltaTime;
+        GameNetwork.Pump();
+    }
+
+    /// <summary>Whether a player is named in the server's adminlist.txt, in the game folder.</summary>
+    public bool IsAdmin(string playerName)
+    {
+        string path = Path.Combine(BepInEx.Paths.GameRootPath, "adminlist.txt");
+        return File.Exists(path) && File.ReadAllLines(path).Any(l => string.Equals(l.Trim(), playerName, StringComparison.OrdinalIgnoreCase));
     }
 
     public void SaveWorld()
@@ -585,9 +593,11 @@ public class ObjectDB : MonoBehaviour
 
 public class Thunder : MonoBehaviour { public EffectList m_thunderEffect = new EffectList(); }
 
-/// <summary>A sound: says so when it starts playing.</summary>
+/// <summary>A sound: says so when it starts playing, on its first frame unless disabled or
+/// stopped by then.</summary>
 public class ZSFX : MonoBehaviour
 {
-    void Awake() => GameOutput.Line("[sound] " + gameObject.name.Replace("(Clone)", "") + " at " + transform.position);
-    public void Stop() { }
+    bool stopped;
+    void Start() { if (!stopped) GameOutput.Line("[sound] " + gameObject.name.Replace("(Clone)", "") + " at " + transform.position); }
+    public void Stop() => stopped = true;
 }

@@ -29,15 +29,17 @@ public static class GameSession
         Frames.Run(FrameSeconds);
     }
 
-    /// <summary>Opens a world and its objects; the player (if any) stands in Meadows.</summary>
-    public static Player Open(string worldName, GameRole role)
+    /// <summary>Opens a world and its objects; the player (if any) stands in Meadows. A server
+    /// listens on the port (0: a free one); a client joins the server on that port.</summary>
+    public static Player Open(string worldName, GameRole role, int port = 0, string playerName = "Player")
     {
         Role = role;
         bool server = role != GameRole.Client;
-        World world = server ? World.Load(Path.Combine(Paths.GameRootPath, "worlds"), worldName) : new World { m_name = worldName };
+        long id = Math.Abs((long)Guid.NewGuid().GetHashCode()) + 1;
+        World world = server ? World.Load(Path.Combine(Paths.GameRootPath, "worlds"), worldName) : GameNetwork.Connect(port, id, playerName);
         WorldGenerator.instance = new WorldGenerator();
         ZDOMan.instance = new ZDOMan();
-        ZRoutedRpc.instance = new ZRoutedRpc(Math.Abs((long)Guid.NewGuid().GetHashCode()) + 1);
+        ZRoutedRpc.instance = new ZRoutedRpc(id);
         ZNet.Open(world, server, role == GameRole.DedicatedServer);
         EnvMan.Setup ??= GameContent.Environments;
         ZNetScene.Setup ??= GameContent.Prefabs;
@@ -47,6 +49,8 @@ public static class GameSession
         terrain.GetComponent<BoxCollider>().center = new Vector3(8000f, -1f, 0f);
         terrain.transform.SetParent(main.transform);
         ZoneSystem.instance.SetupLocations();
+        if (role == GameRole.Client) GameNetwork.Joined();
+        else if (role != GameRole.SinglePlayer) GameNetwork.Listen(port);
         GameOutput.Line("[world] " + world.m_name + " (" + role + ", uid " + world.m_uid + ", day " + (long)(ZNet.instance.GetTimeSeconds() / EnvMan.instance.m_dayLengthSec) + ")");
         if (role == GameRole.DedicatedServer) return null;
         var ui = new GameObject("_GameUI", typeof(MessageHud), typeof(Hud), typeof(Console));
@@ -55,7 +59,7 @@ public static class GameSession
         body.GetComponent<BoxCollider>().size = new Vector3(1f, 2f, 1f);
         body.GetComponent<BoxCollider>().center = new Vector3(0f, 1f, 0f);
         Player player = body.GetComponent<Player>();
-        player.m_name = "Player";
+        player.m_name = playerName;
         Player.m_localPlayer = player;
         Frames.Run(FrameSeconds);
         return player;
@@ -90,6 +94,7 @@ public static class GameSession
     public static void Quit()
     {
         ZNet.instance?.SaveWorld();
+        GameNetwork.Stop();
         if (main != null) UnityEngine.Object.Destroy(main);
         foreach (GameObject go in GameObject.Live.Where(g => g != Chainloader.ManagerObject).ToArray()) UnityEngine.Object.Destroy(go);
         Frames.Quit();
