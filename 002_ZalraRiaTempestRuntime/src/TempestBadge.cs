@@ -29,7 +29,11 @@ namespace ZalraRia.Tempest.Runtime
         /// Pad also serves as the meter height and the smallest auto-sized font.
         /// </summary>
         private const float Width = 240f, MaxWidth = 440f, Pad = 12f, Glyph = 22f, Gap = 6f, Height = 82f, DefaultTop = 96f;
-        private static readonly WarningCue Cue = new WarningCue();
+        /// <summary>
+        /// Serials start again in every world, so the cue is renewed when the world changes.
+        /// </summary>
+        private static WarningCue Cue = new WarningCue();
+        private static long cueWorld;
         private static KitHudPanel panel;
         private static Transform owner;
         private static TMP_Text label, detail;
@@ -72,6 +76,8 @@ namespace ZalraRia.Tempest.Runtime
             // display judge the weather the same way.
             bool forced = EnvMan.instance != null && !string.IsNullOrEmpty(EnvMan.instance.m_forceEnv);
             NoticeSettings notices = TempestSettings.Notices;
+            long world = ZNet.instance != null ? ZNet.instance.GetWorldUID() : 0;
+            if (world != cueWorld) { Cue = new WarningCue(); cueWorld = world; }
             // Observe runs every frame, whether or not the sound is enabled, so the cue keeps its
             // own state. The null check keeps PlaySound from reading the kind of an absent event.
             if (Cue.Observe(current, now, biome, forced) && settings.Get(notices.WarningSound) && current != null)
