@@ -45,7 +45,8 @@ public class JobTests
     public void ScheduleRollsAnEventIntoTheWorldThatSurvivesARestart()
     {
         string root;
-        using (var game = new GameHost("[Schedule]\nBlizzard Chance Per Day = 1\nMinimum Days Between Events = 0\n"))
+        using (var game = new GameHost("[Schedule]\nBlizzard Chance Per Day = 1\nMinimum Days Between Events = 0\nThunderstorm Chance Per Day = 0\n"
+            + "Dense Fog Chance = 0\nAsh Storm Chance = 0\nMeteor Shower Chance = 0\n"))
         {
             root = game.Root;
             for (int i = 0; i < 180 && !game.Lines.Any(l => l.Contains("Weather event started: Blizzard")); i++) game.Wait(10);
