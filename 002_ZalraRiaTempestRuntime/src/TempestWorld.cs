@@ -351,9 +351,11 @@ namespace ZalraRia.Tempest.Runtime
             }
             var text = EventRecord.Encode(next);
             var result = binding.Set(text);
-            // State and cached texts move forward only when the main record is queued or applied;
-            // a failed write leaves the old state so the next tick retries.
-            if (result.Status != WorldSettingWriteStatus.Queued && result.Status != WorldSettingWriteStatus.Applied)
+            // State and cached texts move forward only when the main record is queued, applied or
+            // already holds this text (an extended kind changes only its side record); a failed
+            // write leaves the old state so the next tick retries.
+            if (result.Status != WorldSettingWriteStatus.Queued && result.Status != WorldSettingWriteStatus.Applied
+                && result.Status != WorldSettingWriteStatus.Unchanged)
             {
                 log?.Warning("Weather event record not written: " + result.Status + ".");
                 return;

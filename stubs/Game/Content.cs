@@ -99,7 +99,7 @@ public static class GameContent
 
         scene.m_prefabs.AddRange(new[]
         {
-            strike, Prefab("fx_Lightning", typeof(Light)), Prefab("fx_goblinking_meteor_hit", typeof(Renderer)),
+            strike, Prefab("fx_Lightning", typeof(Light), typeof(ZSFX)), Prefab("fx_goblinking_meteor_hit", typeof(Renderer), typeof(ZSFX)),
             Prefab("sfx_thunder", typeof(ZSFX)), Prefab("sfx_Frost_Start", typeof(ZSFX)),
             ember, grassFire, houseFire, ward, bench, wall, roof, tree,
         });

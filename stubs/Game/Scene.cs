@@ -225,8 +225,8 @@ public class Projectile : MonoBehaviour
     }
 }
 
-/// <summary>An area of effect: on its first frame it hits every character and tree within its
-/// radius that ShouldHit lets through, once each.</summary>
+/// <summary>An area of effect: on its first frame it goes off (and says so) and hits every
+/// character and tree within its radius that ShouldHit lets through, once each.</summary>
 public class Aoe : MonoBehaviour
 {
     public HitData.DamageTypes m_damage;
@@ -240,6 +240,7 @@ public class Aoe : MonoBehaviour
     {
         if (done) return;
         done = true;
+        GameOutput.Line("[aoe] " + (transform.parent != null ? transform.parent.gameObject : gameObject).name.Replace("(Clone)", "") + " at " + transform.position + ": " + m_damage + " within " + m_radius.ToString("0.#", System.Globalization.CultureInfo.InvariantCulture) + " m");
         var hit = new HashSet<GameObject>();
         bool terrain = false;
         foreach (Collider collider in Physics.OverlapSphere(transform.position, m_radius))
