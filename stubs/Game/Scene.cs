@@ -281,13 +281,14 @@ public class Cinder : MonoBehaviour
     public float m_chanceToIgniteGrass = 0.1f;
     public int m_spread = 4;
 
-    /// <summary>Grass (the terrain) burns where the chance allows; wood (trees, logs, pieces)
-    /// always can.</summary>
+    static readonly System.Random Roll = new System.Random();
+
+    /// <summary>Grass (the terrain) catches by chance; wood (trees, logs, pieces) always can.</summary>
     public static bool CanBurn(Collider collider, Vector3 point, out bool isTerrain, float chanceToIgniteGrass = 0.1f)
     {
         isTerrain = collider != null && collider.GetComponentInParent<Heightmap>() != null;
         if (collider == null || EnvMan.IsWet()) return false;
-        if (isTerrain) return chanceToIgniteGrass > 0f;
+        if (isTerrain) return Roll.NextDouble() < chanceToIgniteGrass;
         return collider.GetComponentInParent<TreeBase>() != null || collider.GetComponentInParent<TreeLog>() != null
             || collider.GetComponentInParent<Piece>() != null;
     }

@@ -67,6 +67,7 @@ public class CoreSchedulerTests
         // A kind without biomes neither draws nor takes a share of the range.
         Null(Pick(Rules(blizzard: 0.5f, storm: 0.5f, stormBiomes: B.None), 0.6));
         Null(Pick(Rules(), 0.0));
+        Equal(K.MeteorShower, Pick(Rules(meteor: 1f), 0.5));
         Throws<ArgumentNullException>(() => Pick(null, 0.1));
     }
 
@@ -169,6 +170,7 @@ public class CoreSchedulerTests
         Equal((true, 0, 100), Fit(900, d, 0, 100, 60));
         Equal((true, 350, 300), Fit(500, d, 100, 400, 60));
         Equal((true, 750, 300), Fit(100, d, 0, 500, 100));
+        Equal((true, 750, 300), Fit(2100, d, 0, 500, 100));
         Equal(new[] { false, false, false }, new[] { Fit(1000, 10_000, 0, 1000, 600).Item1, Fit(900, 0, 0, 100, 60).Item1, Fit(900, d, 0, 0, 60).Item1 });
 
         var rules = Rules(meteor: 1f);

@@ -4,7 +4,7 @@ using System.Collections.Generic;
 namespace ZalraRia.Tempest.Events
 {
     /// <summary>
-    /// What one rolls use. MeteorShower stays in enum order but not here.
+    /// What one rolls use.
     /// </summary>
     public static class EventKinds
     {
@@ -15,12 +15,12 @@ namespace ZalraRia.Tempest.Events
         public static IReadOnlyList<EventKind> All { get; } = Array.AsReadOnly((EventKind[])Enum.GetValues(typeof(EventKind)));
 
         /// <summary>
-        /// The kinds a roll may pick; LightningStorm and MeteorShower are left out, so neither is
-        /// ever rolled from this list.
+        /// The kinds a roll may pick; LightningStorm is left out, since it is rolled as a dry
+        /// Thunderstorm.
         /// </summary>
         public static IReadOnlyList<EventKind> Rolled { get; } = Array.AsReadOnly(new[]
         {
-            EventKind.Blizzard, EventKind.Thunderstorm, EventKind.DenseFog, EventKind.AshStorm
+            EventKind.Blizzard, EventKind.Thunderstorm, EventKind.DenseFog, EventKind.AshStorm, EventKind.MeteorShower
         });
 
         public static string Token(EventKind kind)

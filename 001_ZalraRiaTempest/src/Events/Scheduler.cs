@@ -268,9 +268,9 @@ public static class NightWindow
     {
         var day = Math.Floor(time / dayLength);
         var clock = time / dayLength - day;
-        // Before dawn, the night in progress ends at this day's dawn; after dusk, it ends at the
-        // next day's dawn.
-        if (clock < Dawn) return (time, (day + Dawn) * dayLength);
+        // Before dawn, the night in progress ends at this day's dawn (a clock rounded just under
+        // dawn is dawn itself); after dusk, it ends at the next day's dawn.
+        if (clock < Dawn && (day + Dawn) * dayLength > time) return (time, (day + Dawn) * dayLength);
         if (clock >= Dusk) return (time, (day + 1.0 + Dawn) * dayLength);
         return ((day + Dusk) * dayLength, (day + 1.0 + Dawn) * dayLength);
     }
