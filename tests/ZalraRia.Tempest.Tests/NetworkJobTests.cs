@@ -59,9 +59,9 @@ public class NetworkJobTests
     const string Cheats = "[Cheats]\nWeather Commands = true\n";
 
     [Fact]
-    public void ClientCommandsRunOnTheServerForItsAdminsOnly()
+    public void ClientCommandsRunOnTheServerForItsAdminsOnlyAndItsStrikesLandThere()
     {
-        using var server = new HostProcess(Cheats, "--dedicated 0", "Alice\n");
+        using var server = new HostProcess(Cheats + "[Effects]\nStrikes Per Minute = 30\n", "--dedicated 0", "Alice\n");
         int port = server.Port;
         using (var bob = new HostProcess(Cheats, "--connect " + port + " --name Bob"))
         {
@@ -77,6 +77,7 @@ public class NetworkJobTests
         alice.WaitFor(@"^\[console\] Lightning storm summoned\.");
         server.WaitFor(@"Weather command from \d+: Storm now lightning");
         alice.WaitFor(@"^\[env\] Tempest_LightningStorm");
+        alice.WaitFor(@"^\[aoe\] lightningAOE at .*: 40 lightning");
         alice.Send("tempest stop");
         alice.WaitFor(@"^\[console\] Lightning storm stopped\.");
     }
