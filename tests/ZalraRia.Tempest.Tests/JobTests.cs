@@ -103,7 +103,7 @@ public class JobTests
         {
             Assert.Equal(new[] { "That cheat is turned off on this world." }, off.Console("tempest blizzard now"));
         }
-        using var game = new GameHost(Cheats);
+        using var game = new GameHost(Cheats + "[Schedule]\nLightning Storm Chance = 0\n");
         Assert.Equal(new[] { "No weather event right now." }, game.Console("tempest status"));
         Assert.Equal(new[] { "Thunderstorm summoned." }, game.Console("tempest storm now"));
         Assert.Contains("A weather event is already under way", game.Console("tempest fog now").Single());
