@@ -83,7 +83,7 @@ namespace ZalraRia.Cyribex.Crucible
             if (CyribexAuthority.Decide(product, scope).Source == ConfigValueSource.Local) return entry.Value;
             ServerInfo info = CrucibleNetwork.ServerInfo;
             if (info == null || !info.Values.TryGetValue(ValueKey(entry.ConfigFile, entry.Definition), out string text)) return fallback;
-            try { return (T)Parse(text, typeof(T)); }
+            try { return (T)TomlTypeConverter.ConvertToValue(text, typeof(T)); }
             catch (Exception) { return fallback; }
         }
 
@@ -94,14 +94,6 @@ namespace ZalraRia.Cyribex.Crucible
 
         internal static string ValueKey(ConfigFile file, ConfigDefinition definition) =>
             Path.GetFileNameWithoutExtension(file.ConfigFilePath) + "|" + definition.Section + "|" + definition.Key;
-
-        internal static object Parse(string text, Type type)
-        {
-            if (type == typeof(string)) return text;
-            if (type == typeof(bool)) return bool.Parse(text);
-            if (type.IsEnum) return Enum.Parse(type, text, true);
-            return Convert.ChangeType(text, type, CultureInfo.InvariantCulture);
-        }
     }
 
     /// <summary>Options a product tracks so they can be shown as blocked, and the uses of its

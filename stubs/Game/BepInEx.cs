@@ -182,7 +182,7 @@ namespace BepInEx.Configuration
             return value;
         }
         public override bool IsValid(object value) => MinValue.CompareTo(value) <= 0 && MaxValue.CompareTo(value) >= 0;
-        public override string ToDescriptionString() => "# Acceptable value range: From " + ConfigFile.Write(MinValue) + " to " + ConfigFile.Write(MaxValue);
+        public override string ToDescriptionString() => "# Acceptable value range: From " + TomlTypeConverter.ConvertToString(MinValue, typeof(T)) + " to " + TomlTypeConverter.ConvertToString(MaxValue, typeof(T));
     }
 
     public abstract class ConfigEntryBase
@@ -197,10 +197,10 @@ namespace BepInEx.Configuration
         public object DefaultValue { get; }
         public ConfigDescription Description { get; }
         public abstract object BoxedValue { get; set; }
-        public string GetSerializedValue() => ConfigFile.Write(BoxedValue);
+        public string GetSerializedValue() => TomlTypeConverter.ConvertToString(BoxedValue, SettingType);
         public void SetSerializedValue(string value)
         {
-            try { BoxedValue = ConfigFile.Read(value, SettingType); }
+            try { BoxedValue = TomlTypeConverter.ConvertToValue(value, SettingType); }
             catch (Exception) { }
         }
         protected object ClampValue(object value) => Description.AcceptableValues != null ? Description.AcceptableValues.Clamp(value) : value;
@@ -323,7 +323,7 @@ namespace BepInEx.Configuration
                     {
                         foreach (string line in entry.Description.Description.Split('\n')) text.Append("## ").Append(line).Append('\n');
                         text.Append("# Setting type: ").Append(entry.SettingType.Name).Append('\n');
-                        text.Append("# Default value: ").Append(Write(entry.DefaultValue)).Append('\n');
+                        text.Append("# Default value: ").Append(TomlTypeConverter.ConvertToString(entry.DefaultValue, entry.SettingType)).Append('\n');
                         if (entry.Description.AcceptableValues != null) text.Append(entry.Description.AcceptableValues.ToDescriptionString()).Append('\n');
                         else if (entry.SettingType.IsEnum) text.Append("# Acceptable values: ").Append(string.Join(", ", Enum.GetNames(entry.SettingType))).Append('\n');
                     }
@@ -338,8 +338,12 @@ namespace BepInEx.Configuration
             SettingChanged?.Invoke(sender, new SettingChangedEventArgs(entry));
             if (SaveOnConfigSet) Save();
         }
+    }
 
-        internal static string Write(object value)
+    /// <summary>How setting values are written to and read from the file.</summary>
+    public static class TomlTypeConverter
+    {
+        public static string ConvertToString(object value, Type valueType)
         {
             switch (value)
             {
@@ -352,12 +356,12 @@ namespace BepInEx.Configuration
             }
         }
 
-        internal static object Read(string text, Type type)
+        public static object ConvertToValue(string value, Type valueType)
         {
-            if (type == typeof(string)) return text;
-            if (type == typeof(bool)) return bool.Parse(text);
-            if (type.IsEnum) return Enum.Parse(type, text, true);
-            return Convert.ChangeType(text, type, CultureInfo.InvariantCulture);
+            if (valueType == typeof(string)) return value;
+            if (valueType == typeof(bool)) return bool.Parse(value);
+            if (valueType.IsEnum) return Enum.Parse(valueType, value, true);
+            return Convert.ChangeType(value, valueType, CultureInfo.InvariantCulture);
         }
     }
 }

@@ -95,7 +95,6 @@ public static class GameSession
     {
         ZNet.instance?.SaveWorld();
         GameNetwork.Stop();
-        if (main != null) UnityEngine.Object.Destroy(main);
         foreach (GameObject go in GameObject.Live.Where(g => g != Chainloader.ManagerObject).ToArray()) UnityEngine.Object.Destroy(go);
         Frames.Quit();
         Chainloader.PluginInfos.Clear();

@@ -18,13 +18,13 @@ public class JobTests
         Assert.Contains(game.Lines, l => l.Contains("Tempest registered"));
         Assert.True(Runtime.Plugin.Ready);
         Assert.Contains(Jotunn.Managers.CommandManager.Instance.CustomCommands, c => c.Name == "tempest");
-        var patched = Harmony.GetPatchInfo(typeof(EnvMan).GetMethod(nameof(EnvMan.GetAvailableEnvironments)));
-        Assert.Contains(Runtime.Plugin.Guid, patched.Owners);
+        var available = typeof(EnvMan).GetMethod(nameof(EnvMan.GetAvailableEnvironments));
+        Assert.Contains(Runtime.Plugin.Guid, Harmony.GetPatchInfo(available).Owners);
         Assert.Contains(EnvMan.instance.m_environments, e => e.m_name == "Tempest_Blizzard");
         game.Quit();
         Assert.False(Runtime.Plugin.Ready);
         Assert.Null(Runtime.Plugin.Settings);
-        Assert.Empty(Harmony.GetPatchInfo(typeof(EnvMan).GetMethod(nameof(EnvMan.GetAvailableEnvironments)))?.Owners ?? new System.Collections.ObjectModel.ReadOnlyCollection<string>(new string[0]));
+        Assert.Empty(Harmony.GetPatchInfo(available)?.Owners ?? []);
     }
 
     [Fact]
