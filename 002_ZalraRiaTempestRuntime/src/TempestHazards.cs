@@ -184,11 +184,13 @@ namespace ZalraRia.Tempest.Runtime
                 }
 
                 SEMan sem = player.GetSEMan();
-                // Recorded before any burning is added, so a later clean-up still removes burning
-                // started on this tick.
-                ashBurnedSerial = current.Serial;
+                // Recorded only when the ash adds the burning, and before it is added, so a later
+                // clean-up removes burning started on this tick but never another source's.
                 if (StormHazards.AshAddBurning(sem.HaveStatusEffect(SEMan.s_statusEffectBurning), player.IsDead()))
+                {
+                    ashBurnedSerial = current.Serial;
                     sem.AddStatusEffect(SEMan.s_statusEffectBurning, true, 0, 0f, -1);
+                }
             }
             catch (Exception exception)
             {

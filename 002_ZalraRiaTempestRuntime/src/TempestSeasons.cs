@@ -44,8 +44,9 @@ namespace ZalraRia.Tempest.Runtime
         public static SeasonalWeights Weights(TempestConfig settings)
         {
             SeasonReading reading = Reader.Reading;
-            if (!reading.Available || !reading.Effects) return null;
-            // Unlike FilterStamp, this does not range-check the season index.
+            // As in FilterStamp, a season outside the weights list gives no weights.
+            if (!reading.Available || !reading.Effects || reading.Season < 0
+                || reading.Season >= TempestSettings.SeasonalWeather.Weights.Count) return null;
             return new SeasonalWeights(settings.Get(TempestSettings.SeasonalWeather.Weights[reading.Season]));
         }
 

@@ -454,10 +454,10 @@ namespace ZalraRia.Tempest.Runtime
                 && (serial != seenSerial || phase == EventPhase.Idle) && ending ? LastKind : null;
 
             // Seen values update before the early returns below, so a notice suppressed by a raid
-            // or a setting is not shown late.
+            // or a setting is not shown late. Within one event, being affected still sticks.
+            seenAffected = affected || (ending && serial == seenSerial);
             seenSerial = serial;
             seenPhase = phase;
-            seenAffected = affected;
             if (current != null)
             {
                 LastKind = TempestTextKeys.Kind(current);

@@ -117,7 +117,7 @@ public class CoreSchedulerTests
         Equal((O.Stopped, 1, 700.0, 0, 0, 60), (stopped.Outcome, s.Serial, s.Start, s.WarningSeconds, s.ActiveSeconds, s.ClearingSeconds));
         Equal(EventPhase.Clearing, Timeline.At(s, 700).Phase);
         var cleared = Stop(first.State, e.End);
-        Equal(O.None, cleared.Outcome);
+        Equal(O.Finished, cleared.Outcome);
         Null(cleared.State.Current);
 
         // Disabling stops a running (or finished, uncleared) event ahead of the finish check.

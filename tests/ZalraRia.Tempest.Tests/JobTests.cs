@@ -76,8 +76,13 @@ public class JobTests
         Windows.Inventory = true;
         try { game.Console("tempest blizzard now"); Assert.Contains(game.Wait(2), l => l == "[hud log] Blizzard has begun."); }
         finally { Windows.Inventory = false; }
+        var home = Player.m_localPlayer.transform.position;
+        GameSession.MoveTo(WorldGenerator.CentreOf(Heightmap.Biome.AshLands));
+        game.Wait(1);
         game.Console("tempest stop");
-        game.Wait(120);
+        // Left before the clearing, the player is still told that the storm has passed.
+        Assert.Contains(game.Wait(120), l => l.EndsWith("Blizzard has passed."));
+        GameSession.MoveTo(home);
         RandEventSystem.instance.SetRandomEvent(new RandomEvent { m_name = "raid", m_pos = Player.m_localPlayer.transform.position });
         game.Console("tempest storm now");
         Assert.DoesNotContain(game.Wait(3), l => l.Contains("has begun"));

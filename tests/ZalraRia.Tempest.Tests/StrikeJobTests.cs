@@ -109,5 +109,14 @@ public class StrikeJobTests : IDisposable
         Assert.DoesNotContain(game.Wait(12), l => l.StartsWith("[damage] Player"));
         game.Console("tempest stop");
         Assert.Contains("[status] Player -Burning", game.Wait(2));
+
+        // Burning from another source outlasts the ash that found it.
+        game.Wait(60);
+        GameSession.MoveTo(Here + At(40, 0));
+        Player.m_localPlayer.GetSEMan().AddStatusEffect(SEMan.s_statusEffectBurning);
+        game.Console("tempest ashstorm now");
+        Assert.Contains(game.Wait(6), l => l.StartsWith("[damage] Player took 7 fire"));
+        game.Console("tempest stop");
+        Assert.DoesNotContain("[status] Player -Burning", game.Wait(2));
     }
 }

@@ -204,14 +204,14 @@ public static class Scheduler
             ? result.State.Current.Kind : requested;
     }
 
-    /// <summary>Stops an event at once: ends what's in progress now by rewriting Current's times (Finished on a later tick); clears a finished event otherwise.</summary>
+    /// <summary>Stops an event at once: ends what's in progress now by rewriting Current's times (Finished on a later tick); clears a finished event otherwise (Finished).</summary>
     public static SchedulerResult Stop(ScheduleState state, double now)
     {
         if (state == null) throw new ArgumentNullException(nameof(state));
         var current = state.Current;
         if (current == null || Timeline.Finished(current, now))
         {
-            return new SchedulerResult(state.With(null), SchedulerOutcome.None);
+            return new SchedulerResult(state.With(null), current == null ? SchedulerOutcome.None : SchedulerOutcome.Finished);
         }
         var stop_time = Math.Max(0.0, now);
         // Zero warning and zero active seconds put the event straight into clearing, which keeps
