@@ -18,7 +18,7 @@ public class CatalogTests
     {
         var dir = new DirectoryInfo(AppContext.BaseDirectory);
         while (!File.Exists(Path.Combine(dir.FullName, "Tempest.sln"))) dir = dir.Parent;
-        string path = Path.Combine(dir.FullName, "002_ZalraRiaTempestRuntime", "localization", "en.json");
+        string path = Path.Combine(dir.FullName, "ZalraRia.Tempest.Runtime", "localization", "en.json");
         var texts = JsonSerializer.Deserialize<System.Collections.Generic.Dictionary<string, string>>(File.ReadAllText(path));
 
         foreach (TextKey key in TempestTextKeys.All)
