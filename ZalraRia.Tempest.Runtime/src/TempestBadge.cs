@@ -185,13 +185,13 @@ namespace ZalraRia.Tempest.Runtime
                 "com.cyribex.tempest", "Tempest_Badge");
             if (made == null) return false;
             panel = made; owner = root;
-            var pad = new GameObject("Tempest_BadgeGlyph", typeof(RectTransform), typeof(Image));
-            RectTransform glyph = (RectTransform)pad.transform;
+            var glyphObject = new GameObject("Tempest_BadgeGlyph", typeof(RectTransform), typeof(Image));
+            RectTransform glyph = (RectTransform)glyphObject.transform;
             glyph.SetParent(made.Content, false);
             glyph.pivot = glyph.anchorMax = glyph.anchorMin = new Vector2(0f, 1f);
             glyph.anchoredPosition = new Vector2(Pad, -10f);
             glyph.sizeDelta = new Vector2(Glyph, Glyph);
-            icon = pad.GetComponent<Image>();
+            icon = glyphObject.GetComponent<Image>();
             icon.preserveAspect = true;
             icon.raycastTarget = false;
             icon.color = KitUnity.Colour(KitPalette.TabLitText);
@@ -258,22 +258,22 @@ namespace ZalraRia.Tempest.Runtime
         {
             // Searched in order: registered prefabs, then status-effect start effects, then
             // environment thunder. The first match wins.
-            GameObject by_name = ZNetScene.instance != null ? ZNetScene.instance.GetPrefab(name) : null;
-            if (by_name != null) return by_name;
+            GameObject found = ZNetScene.instance != null ? ZNetScene.instance.GetPrefab(name) : null;
+            if (found != null) return found;
             if (ObjectDB.instance != null)
                 foreach (StatusEffect status in ObjectDB.instance.m_StatusEffects)
                 {
                     if (status == null) continue;
-                    if ((by_name = InEffects(status.m_startEffects, name)) != null) return by_name;
+                    if ((found = InEffects(status.m_startEffects, name)) != null) return found;
                 }
             if (EnvMan.instance != null)
                 foreach (EnvSetup env in EnvMan.instance.m_environments)
                 {
                     if (env == null) continue;
-                    if ((by_name = InThunder(env.m_envObject, name)) != null) return by_name;
+                    if ((found = InThunder(env.m_envObject, name)) != null) return found;
                     if (env.m_psystems != null)
                         foreach (GameObject system in env.m_psystems)
-                            if ((by_name = InThunder(system, name)) != null) return by_name;
+                            if ((found = InThunder(system, name)) != null) return found;
                 }
             return null;
         }

@@ -79,7 +79,7 @@ namespace ZalraRia.Tempest.Runtime
             if (!backup) throw new InvalidOperationException("Tempest import requires a backup.");
             if (!CyribexConfig.CanEdit(ConfigScope.ServerAuthoritative)) throw new InvalidOperationException("The weather filter is set by the server.");
             CyribexConversion.Target(config).Backup();
-            bool deferred = config.SaveOnConfigSet;
+            bool saveOnSet = config.SaveOnConfigSet;
             // Saving on each set is turned off so that all imported values, and the marker, are
             // written in one Save. The previous setting is restored even if a step throws.
             config.SaveOnConfigSet = false;
@@ -108,7 +108,7 @@ namespace ZalraRia.Tempest.Runtime
                 // the list.
                 marker.Value = string.Join(",", marker.Value.Split(',').Where(p => p.Length > 0).Append(SourceName).Distinct());
             }
-            finally { config.SaveOnConfigSet = deferred; }
+            finally { config.SaveOnConfigSet = saveOnSet; }
             config.Save();
             report = TempestText.Format("import_done", changed, SourceName);
             log.Info(report);

@@ -92,7 +92,7 @@ public static class TempestRemoteCommands
                 {
                     // Sight of the very record this summon raised resolves the wait early; the
                     // record the summon replaced, or none at all, means the word is its own.
-                    bool named = TempestWorld.Current is { } now && now.Serial != entry.SentSerial;
+                    bool named = TempestWorld.Current is { } current && current.Serial != entry.SentSerial;
                     if (!named)
                     {
                         // The deadline is set only once per entry, so the wait lasts at most

@@ -347,7 +347,7 @@ namespace ZalraRia.Tempest.Runtime
             StrikeEffects effects = StrikeTargets.InWeather(order.Effects, EnvMan.IsWet());
             (float shock, float heat) damage = StrikeTargets.Damage(order.Damage, effects);
 
-            float lethal = 0f;
+            float fireRadius = 0f;
             foreach (Aoe blast in strike.GetComponentsInChildren<Aoe>(true))
             {
                 // Meteors deal blunt damage instead of lightning damage.
@@ -359,10 +359,10 @@ namespace ZalraRia.Tempest.Runtime
                 // Clearing the per-level bonus keeps the damage exactly as set here.
                 blast.m_damagePerLevel = default;
                 // Only blasts without their own collider give the fire radius.
-                if (blast.m_useCollider == null) lethal = Mathf.Max(lethal, blast.m_radius);
+                if (blast.m_useCollider == null) fireRadius = Mathf.Max(fireRadius, blast.m_radius);
             }
             if ((effects & StrikeEffects.StartsFires) != 0)
-                TempestFires.Ignite(at, lethal, effects);
+                TempestFires.Ignite(at, fireRadius, effects);
         }
 
         static GameObject Spawn(string name, Vector3 at)

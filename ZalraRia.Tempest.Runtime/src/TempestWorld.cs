@@ -447,15 +447,15 @@ namespace ZalraRia.Tempest.Runtime
                 return;
             }
 
-            var ending = seenAffected;
+            var wasAffected = seenAffected;
             // An end is reported only for an event the player was affected by, and only when the
             // serial changes or the phase drops to Clear.
             var ended = seenSerial != 0 && seenPhase != EventPhase.Idle
-                && (serial != seenSerial || phase == EventPhase.Idle) && ending ? LastKind : null;
+                && (serial != seenSerial || phase == EventPhase.Idle) && wasAffected ? LastKind : null;
 
             // Seen values update before the early returns below, so a notice suppressed by a raid
             // or a setting is not shown late. Within one event, being affected still sticks.
-            seenAffected = affected || (ending && serial == seenSerial);
+            seenAffected = affected || (wasAffected && serial == seenSerial);
             seenSerial = serial;
             seenPhase = phase;
             if (current != null)

@@ -231,9 +231,9 @@ public static class RecordMigration
         // A readable current record always wins, even when the legacy one is newer.
         var canonical = EventRecord.Canonical(current);
         if (canonical != null) return new Choice(canonical, false);
-        var shed = EventRecord.Canonical(legacy);
+        var legacyCanonical = EventRecord.Canonical(legacy);
         // Migrate is true only when the legacy record was readable and is returned in its
         // canonical text.
-        return shed == null ? new Choice(null, false) : new Choice(shed, true);
+        return legacyCanonical == null ? new Choice(null, false) : new Choice(legacyCanonical, true);
     }
 }

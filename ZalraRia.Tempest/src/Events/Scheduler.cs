@@ -131,10 +131,10 @@ public static class Scheduler
         // possible values.
         var length = rules.ActiveMinSeconds + (int)Math.Floor(
             SeededRandom.Unit((ulong)worldSeed, (ulong)day, LengthSalt) * (rules.ActiveMaxSeconds - rules.ActiveMinSeconds + 1));
-        var event_seed = (int)SeededRandom.Next((ulong)worldSeed, (ulong)day, SeedSalt);
+        var eventSeed = (int)SeededRandom.Next((ulong)worldSeed, (ulong)day, SeedSalt);
         // The drawn length, capped at the maximum.
         var result = Start(advanced, rules, pick.Value, now, rules.WarningSeconds, Math.Min(length, rules.ActiveMaxSeconds),
-            event_seed, dayLength, null, true);
+            eventSeed, dayLength, null, true);
         if (result.Outcome != SchedulerOutcome.Started)
         {
             // A night-only event that could not fit still burns the day.
@@ -189,9 +189,9 @@ public static class Scheduler
         var thunder = kind == EventKind.Thunderstorm || kind == EventKind.LightningStorm;
         // A lightning storm is always dry; an explicit dry counts only for thunder, and null lets
         // Start roll it.
-        bool? fit_dry = kind == EventKind.LightningStorm ? true : (dry.HasValue ? dry.Value && thunder : (bool?)null);
+        bool? pinnedDry = kind == EventKind.LightningStorm ? true : (dry.HasValue ? dry.Value && thunder : (bool?)null);
         return Start(state, rules, thunder ? EventKind.Thunderstorm : kind, now,
-            skipWarning ? 0 : rules.WarningSeconds, Math.Min(length, rules.ActiveMaxSeconds), seed, dayLength, fit_dry, !skipWarning);
+            skipWarning ? 0 : rules.WarningSeconds, Math.Min(length, rules.ActiveMaxSeconds), seed, dayLength, pinnedDry, !skipWarning);
     }
 
     /// <summary>
@@ -213,10 +213,10 @@ public static class Scheduler
         {
             return new SchedulerResult(state.With(null), current == null ? SchedulerOutcome.None : SchedulerOutcome.Finished);
         }
-        var stop_time = Math.Max(0.0, now);
+        var stopTime = Math.Max(0.0, now);
         // Zero warning and zero active seconds put the event straight into clearing, which keeps
         // its length; Dry is not passed on.
-        var stopped = new TempestEvent(current.Serial, current.Kind, stop_time, 0, 0, current.ClearingSeconds, current.Seed, current.Biomes);
+        var stopped = new TempestEvent(current.Serial, current.Kind, stopTime, 0, 0, current.ClearingSeconds, current.Seed, current.Biomes);
         return new SchedulerResult(state.With(stopped), SchedulerOutcome.Stopped);
     }
 
@@ -234,11 +234,11 @@ public static class Scheduler
             return new SchedulerResult(state, SchedulerOutcome.Refused); // No night window fits: the storm does not start.
         }
         var serial = state.NextSerial;
-        bool event_dry = dry ?? RollDry(kind, seed, serial, rules.DryStormChance);
-        var next = new TempestEvent(serial, kind, Math.Max(0.0, now), warning, active, rules.ClearingSeconds, seed, rules.Biomes(kind), event_dry);
+        bool eventDry = dry ?? RollDry(kind, seed, serial, rules.DryStormChance);
+        var next = new TempestEvent(serial, kind, Math.Max(0.0, now), warning, active, rules.ClearingSeconds, seed, rules.Biomes(kind), eventDry);
         // The day a storm starts feeds the cooldown, and the serial advances past the new event.
-        var next_state = new ScheduleState(next, state.LastRolledDay, DayOf(now, dayLength), next.Serial + 1);
-        return new SchedulerResult(next_state, SchedulerOutcome.Started);
+        var nextState = new ScheduleState(next, state.LastRolledDay, DayOf(now, dayLength), next.Serial + 1);
+        return new SchedulerResult(nextState, SchedulerOutcome.Started);
     }
 }
 

@@ -34,12 +34,12 @@ public sealed class WarningCue
     /// Holds the serial of the last event it played for; it starts at 0, so an event whose serial
     /// is 0 never plays.
     /// </summary>
-    private int played;
+    private int playedSerial;
 
     /// <summary>True when the caller should play its sound and show its notice.</summary>
     public bool Observe(ZalraRia.Tempest.Events.TempestEvent e, double now, ZalraRia.Tempest.Events.WeatherBiome localBiome, bool gameForced)
     {
-        if (e is null || e.Serial == played || gameForced || !e.Affects(localBiome))
+        if (e is null || e.Serial == playedSerial || gameForced || !e.Affects(localBiome))
         {
             return false;
         }
@@ -51,7 +51,7 @@ public sealed class WarningCue
         }
         // Recorded only on success, so a skipped frame, or a biome the event does not cover, can
         // still play later in the same warning.
-        played = e.Serial;
+        playedSerial = e.Serial;
         return true;
     }
 }

@@ -44,10 +44,10 @@ namespace ZalraRia.Tempest.Weather
             // doy=59 passes.
             if (!ints.TryGetValue("season", out var season) || season < 0 || season > 3
                 || !ints.TryGetValue("effects", out var effects) || effects < 0 || effects > 1
-                || !ints.TryGetValue("length", out var year) || year <= 0
-                || !ints.TryGetValue("day", out var day) || day < 0 || day > year
-                || !ints.TryGetValue("year", out var yearCount) || yearCount < year
-                || !ints.TryGetValue("doy", out var dayOfYear) || dayOfYear < 0 || dayOfYear > yearCount)
+                || !ints.TryGetValue("length", out var length) || length <= 0
+                || !ints.TryGetValue("day", out var day) || day < 0 || day > length
+                || !ints.TryGetValue("year", out var year) || year < length
+                || !ints.TryGetValue("doy", out var dayOfYear) || dayOfYear < 0 || dayOfYear > year)
                 return false;
             // Only a successful read sets Available. The default value, whose Available is false,
             // means no answer.

@@ -25,9 +25,9 @@ namespace ZalraRia.Tempest.Weather
         private static Dictionary<string, string[]> BuildVariants()
         {
             var all = new Dictionary<string, string[]>(StringComparer.OrdinalIgnoreCase);
-            foreach (var (name, biome) in Bases)
+            foreach (var (name, baseName) in Bases)
             {
-                if (!all.TryGetValue(biome, out var names)) all.Add(biome, names = new string[4]);
+                if (!all.TryGetValue(baseName, out var names)) all.Add(baseName, names = new string[4]);
                 for (var season = 1; season <= 3; season++)
                     if (name.EndsWith(Suffixes[season], StringComparison.Ordinal)) names[season] = name;
             }

@@ -26,14 +26,14 @@ public static class StrikePlanner
         ulong seed = unchecked((uint)eventSeed);
         // Folds minute and player into one stream key; the multiply wraps silently under
         // unchecked, so big minutes still give a valid key.
-        ulong player = unchecked((ulong)(minute * 1099511628211L ^ playerId));
+        ulong stream = unchecked((ulong)(minute * 1099511628211L ^ playerId));
         for (int i = 0; i < count; i++)
         {
             // Each strike draws three values with its own counters (3i+1, 3i+2, 3i+3), so no two
             // draws in a minute share an input.
-            double second = SeededRandom.Unit(seed, player, (ulong)(i * 3 + 1)) * 60.0;
-            double angle = SeededRandom.Unit(seed, player, (ulong)(i * 3 + 2)) * Math.PI * 2.0;
-            double u = SeededRandom.Unit(seed, player, (ulong)(i * 3 + 3));
+            double second = SeededRandom.Unit(seed, stream, (ulong)(i * 3 + 1)) * 60.0;
+            double angle = SeededRandom.Unit(seed, stream, (ulong)(i * 3 + 2)) * Math.PI * 2.0;
+            double u = SeededRandom.Unit(seed, stream, (ulong)(i * 3 + 3));
             // Uniform over the annulus: radius distribution weighted by area, so
             // strikes do not pile up next to the player.
             double radius = Math.Sqrt(MinimumDistance * MinimumDistance + u * (MaximumDistance * MaximumDistance - MinimumDistance * MinimumDistance));

@@ -132,12 +132,12 @@ public sealed class WeatherFilter
         }
         // Both the full name and its base name are checked, so disabling the base name also blocks
         // its seasonal variants.
-        string key = SeasonalEnvironments.BaseName(environment);
-        if (others.Contains(environment) || others.Contains(key))
+        string baseName = SeasonalEnvironments.BaseName(environment);
+        if (others.Contains(environment) || others.Contains(baseName))
         {
             return false;
         }
-        WeatherSwitch sw = WeatherSwitches.Find(key);
+        WeatherSwitch sw = WeatherSwitches.Find(baseName);
         // Names without a switch are allowed unless their seasonal weight is 0 or less.
         return (sw is null || isOn(sw)) && Weight(environment) > 0f;
     }
