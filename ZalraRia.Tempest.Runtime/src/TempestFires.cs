@@ -43,8 +43,7 @@ namespace ZalraRia.Tempest.Runtime
                     {
                         Collider collider = Hits[i];
                         if (collider == null) continue;
-                        StrikeTarget kind = Classify(collider);
-                        if (kind != StrikeTarget.Tree) continue;
+                        if (Classify(collider) != StrikeTarget.Tree) continue;
                         Vector3 point = collider.ClosestPointOnBounds(at);
                         // For a point at the strike's own position the direction would be zero, so
                         // up is used.

@@ -76,7 +76,7 @@ namespace ZalraRia.Tempest.Runtime
             {
                 var re = RandEventSystem.instance;
                 var ev = re != null ? re.GetCurrentRandomEvent() : null;
-                return ev != null ? new VanillaEventArea(ev.m_pos.x, ev.m_pos.z, ev.m_eventRange) : (VanillaEventArea?)null;
+                return ev != null ? new VanillaEventArea(ev.m_pos.x, ev.m_pos.z, ev.m_eventRange) : null;
             }
         }
 
@@ -194,7 +194,7 @@ namespace ZalraRia.Tempest.Runtime
             // changes between summons even when the low half repeats.
             int serial = unchecked((int)DateTime.UtcNow.Ticks ^ (int)(DateTime.UtcNow.Ticks >> 32));
             var result = Scheduler.Summon(state, settings.Rules(), kind, Now, skipWarning, serial, DayLength,
-                dry ? (bool?)true : null);
+                dry ? true : null);
             started = Scheduler.SummonedKind(result, kind);
             if (result.Outcome == SchedulerOutcome.Started)
             {

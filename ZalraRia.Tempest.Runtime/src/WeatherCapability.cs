@@ -51,9 +51,8 @@ namespace ZalraRia.Tempest.Runtime
             }
             else
             {
-                var (v, d) = WeatherEventsView.ReadDetail(
+                (view, detail) = WeatherEventsView.ReadDetail(
                     TempestWorld.Current, TempestWorld.Now, TempestWorld.LocalBiome, Forced());
-                (view, detail) = (v, d);
             }
             // Observe is given the view every call; the returned revision lets a reader tell
             // whether anything changed since its last poll.

@@ -84,8 +84,7 @@ namespace ZalraRia.Tempest.Events
             }
             // A name the kind does not allow is read and then cut here, so "Swamp, AshLands" for
             // AshStorm gives AshLands only.
-            WeatherBiome picked = result & Allowed(kind);
-            return picked;
+            return result & Allowed(kind);
         }
 
         /// <summary>

@@ -189,7 +189,7 @@ public static class Scheduler
         var thunder = kind == EventKind.Thunderstorm || kind == EventKind.LightningStorm;
         // A lightning storm is always dry; an explicit dry counts only for thunder, and null lets
         // Start roll it.
-        bool? pinnedDry = kind == EventKind.LightningStorm ? true : (dry.HasValue ? dry.Value && thunder : (bool?)null);
+        bool? pinnedDry = kind == EventKind.LightningStorm ? true : (dry.HasValue ? dry.Value && thunder : null);
         return Start(state, rules, thunder ? EventKind.Thunderstorm : kind, now,
             skipWarning ? 0 : rules.WarningSeconds, Math.Min(length, rules.ActiveMaxSeconds), seed, dayLength, pinnedDry, !skipWarning);
     }

@@ -37,7 +37,7 @@ namespace ZalraRia.Tempest.Events
             Check(clearingSeconds, nameof(clearingSeconds));
 
             // Flags only; an empty set or one outside the kind's own list is rejected, else it would never run.
-            if (biomes == WeatherBiome.None || ((int)biomes & ~(int)BiomeSets.Allowed(kind)) != 0)
+            if (biomes == WeatherBiome.None || (biomes & ~BiomeSets.Allowed(kind)) != 0)
             {
                 throw new ArgumentException("Biomes must be a non-empty set this kind allows.", nameof(biomes));
             }

@@ -44,7 +44,7 @@ public readonly struct WeatherEventsView : IEquatable<WeatherEventsView>
         if (state.Phase == EventPhase.Idle) return default;
         // Clamped to 0..3600 before the narrowing cast, so a negative or huge remainder never
         // reaches a reader.
-        float seconds = (float)Math.Max(0, Math.Min((double)MaximumSecondsLeft, state.SecondsLeft));
+        float seconds = (float)Math.Max(0, Math.Min(MaximumSecondsLeft, state.SecondsLeft));
         // Extended kinds read as the one uniform neutral.
         if (EventKinds.Extended(e.Kind)) return default;
         // Only blizzard and thunderstorm reach this line; anything that is not a blizzard reads as
@@ -64,7 +64,7 @@ public readonly struct WeatherEventsView : IEquatable<WeatherEventsView>
         if (e == null) return (default, string.Empty);
         PhaseState state = Timeline.At(e, now);
         if (state.Phase == EventPhase.Idle) return (default, string.Empty);
-        float seconds = (float)Math.Max(0, Math.Min((double)MaximumSecondsLeft, state.SecondsLeft));
+        float seconds = (float)Math.Max(0, Math.Min(MaximumSecondsLeft, state.SecondsLeft));
         // Unlike Read, extended kinds keep their own number here instead of folding to neutral.
         var view = new WeatherEventsView(WeatherEventsDetail.Number(e.Kind), (int)state.Phase,
             seconds, (int)e.Biomes, !gameForced && e.Affects(localBiome), 0);
