@@ -203,15 +203,15 @@ namespace ZalraRia.Tempest.Runtime
         private static void MakeDense(EnvSetup clone)
         {
             // Density only ever goes up, so a source that is already denser keeps its own fog.
-            clone.m_fogDensityDay = Math.Max(clone.m_fogDensityDay, 0.16f);
-            clone.m_fogDensityNight = Math.Max(clone.m_fogDensityNight, 0.16f);
+            clone.m_fogDensityDay = Math.Max(clone.m_fogDensityDay, EnvironmentPlan.DenseFogDensity);
+            clone.m_fogDensityNight = Math.Max(clone.m_fogDensityNight, EnvironmentPlan.DenseFogDensity);
         }
 
         private static void MakeWhiteout(EnvSetup clone)
         {
-            clone.m_fogDensityDay = Math.Max(clone.m_fogDensityDay, 0.1f);
-            clone.m_fogDensityNight = Math.Max(clone.m_fogDensityNight, 0.1f);
-            clone.m_windMin = Math.Max(clone.m_windMin, 0.9f);
+            clone.m_fogDensityDay = Math.Max(clone.m_fogDensityDay, EnvironmentPlan.WhiteoutFogDensity);
+            clone.m_fogDensityNight = Math.Max(clone.m_fogDensityNight, EnvironmentPlan.WhiteoutFogDensity);
+            clone.m_windMin = Math.Max(clone.m_windMin, EnvironmentPlan.WhiteoutWind);
             clone.m_windMax = Math.Max(clone.m_windMax, 1f);
         }
 

@@ -275,7 +275,7 @@ namespace ZalraRia.Tempest.Runtime
                 if (TempestWorld.Current == null || EventKinds.Lightning(TempestWorld.Current.Kind))
                     Spawn(TelegraphPrefab, at);
                 // The strike lands one second after the flash.
-                Pending.Add((Time.time + 1f, at, order));
+                Pending.Add((Time.time + (float)StrikeOrders.TelegraphSeconds, at, order));
             }
             catch (Exception exception) { log?.Warning("Lightning strike refused: " + exception.GetType().Name); }
         }

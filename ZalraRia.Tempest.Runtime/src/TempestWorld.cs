@@ -23,7 +23,7 @@ namespace ZalraRia.Tempest.Runtime
         /// Starts at the full interval so the first Tick call after load evaluates at once instead
         /// of waiting a second.
         /// </summary>
-        private static float sinceTick = 1f;
+        private static float sinceTick = TickSeconds;
         private static string lastText;
         private static string lastMark;
         private static string lastExtended;
@@ -391,7 +391,7 @@ namespace ZalraRia.Tempest.Runtime
         {
             // Only players standing inside the vanilla raid area count, so the scheduler can avoid
             // stacking weather on a raid.
-            var biome = LocalInVanillaEvent ? LocalBiome : (WeatherBiome)0;
+            var biome = LocalInVanillaEvent ? LocalBiome : WeatherBiome.None;
             var generator = WorldGenerator.instance;
             var area = VanillaArea;
             if (generator != null && area.HasValue)
@@ -414,7 +414,7 @@ namespace ZalraRia.Tempest.Runtime
         private static WeatherBiome Mask(int biome)
         {
             var value = (WeatherBiome)biome;
-            var all = (WeatherBiome)0;
+            var all = WeatherBiome.None;
             foreach (var flag in BiomeSets.All)
             {
                 all |= flag;

@@ -44,7 +44,7 @@ public sealed class ScheduleSettings
         // The range allows a maximum below the minimum, for example min 600 and max 300. The help
         // text promises that the minimum then wins, so whatever reads these two must clamp max up
         // to min.
-        ActiveMaxSeconds = TempestSetting.Integer(s, "Active Max Seconds", 600, 60, 3600, SettingScope.ServerAuthoritative,
+        ActiveMaxSeconds = TempestSetting.Integer(s, "Active Max Seconds", 600, 60, TempestEvent.MaximumPhaseSeconds, SettingScope.ServerAuthoritative,
             "Longest length of the event itself; a value below Active Min Seconds counts as Active Min Seconds.");
         // The normalizer runs on every value written, so a stored list only ever holds names
         // BiomeSets accepts for this kind.
@@ -123,12 +123,12 @@ public sealed class EffectSettings
             "Freezing: as in the Mountains (shelter and fire protect). Cold: cold only. None: no cold effect from the blizzard.");
         // Zero is allowed and means no strikes at all. The Lightning Storm multiplier never raises
         // this above 30 a minute.
-        StrikesPerMinute = TempestSetting.Integer(s, "Strikes Per Minute", 4, 0, 30, SettingScope.ServerAuthoritative,
+        StrikesPerMinute = TempestSetting.Integer(s, "Strikes Per Minute", 4, 0, StrikePlanner.MaximumPerMinute, SettingScope.ServerAuthoritative,
             "Ground lightning strikes per minute around each player in a Severe Thunderstorm, and meteor impacts per minute in a Meteor Shower. 0: no strikes.");
         LightningStrikeMultiplier = TempestSetting.Number(s, "Lightning Storm Strike Multiplier", 2F, 1F, 5F, SettingScope.ServerAuthoritative,
             "Strikes Per Minute is multiplied by this during a Lightning Storm (rounded, at most 30 a minute). Applies at once. " +
             "Host setting (server value applies to everyone). Default 2.");
-        StrikeDamage = TempestSetting.Number(s, "Strike Damage", 40F, 0F, 200F, SettingScope.ServerAuthoritative,
+        StrikeDamage = TempestSetting.Number(s, "Strike Damage", 40F, 0F, StrikeOrder.MaximumDamage, SettingScope.ServerAuthoritative,
             "Damage of one strike: lightning for a lightning strike, blunt for a meteor impact (half of it fire while Strike Starts Fires applies).");
         StrikeHurtsPlayers = TempestSetting.Toggle(s, "Strike Hurts Players", true, SettingScope.ServerAuthoritative,
             "Off: strikes hit only terrain, trees and creatures.");

@@ -176,7 +176,7 @@ public static class ExtendedRecord
     {
         e = null;
         // Other fields could fit within 256 characters, but the limit matches EventRecord's.
-        if (string.IsNullOrEmpty(text) || text.Length > 256 || !text.StartsWith(Version + ";", StringComparison.Ordinal)) return false;
+        if (string.IsNullOrEmpty(text) || text.Length > EventRecord.MaximumLength || !text.StartsWith(Version + ";", StringComparison.Ordinal)) return false;
         return EventRecord.TryFields(text.Substring(Version.Length + 1), Kind, out e);
     }
 

@@ -20,13 +20,13 @@ public sealed class ScheduleRules
         StormChance = Clamp01(stormChance);
         // Negative cooldowns become zero, so every day is eligible.
         MinimumDaysBetween = Math.Max(0, minimumDaysBetween);
-        WarningSeconds = Math.Max(0, Math.Min(3600, warningSeconds));
+        WarningSeconds = Math.Max(0, Math.Min(TempestEvent.MaximumPhaseSeconds, warningSeconds));
         // The active length is at least one second and at most an hour.
-        ActiveMinSeconds = Math.Max(1, Math.Min(3600, activeMinSeconds));
+        ActiveMinSeconds = Math.Max(1, Math.Min(TempestEvent.MaximumPhaseSeconds, activeMinSeconds));
         // The maximum is raised to the minimum when it is configured lower, so the length range is
         // never empty.
-        ActiveMaxSeconds = Math.Max(ActiveMinSeconds, Math.Min(3600, activeMaxSeconds));
-        ClearingSeconds = Math.Max(0, Math.Min(3600, clearingSeconds));
+        ActiveMaxSeconds = Math.Max(ActiveMinSeconds, Math.Min(TempestEvent.MaximumPhaseSeconds, activeMaxSeconds));
+        ClearingSeconds = Math.Max(0, Math.Min(TempestEvent.MaximumPhaseSeconds, clearingSeconds));
         // Masking with the allowed set removes biomes a kind may not occur in; an empty result
         // makes the kind undrawable.
         BlizzardBiomes = blizzardBiomes & BiomeSets.Allowed(EventKind.Blizzard);

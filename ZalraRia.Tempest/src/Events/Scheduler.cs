@@ -297,7 +297,7 @@ public static class NightWindow
             begins = now + fitWarning;
         }
         // A wait longer than an hour does not fit.
-        if (fitWarning > 3600) return false;
+        if (fitWarning > TempestEvent.MaximumPhaseSeconds) return false;
         // The active time is cut to what is left of the night, but never below one second.
         fitActive = (int)Math.Max(1.0, Math.Min(active, Math.Floor(end - begins)));
         return true;
