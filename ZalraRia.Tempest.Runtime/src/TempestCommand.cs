@@ -147,8 +147,8 @@ public sealed class TempestCommand(string name) : ConsoleCommand
 
     /// <summary>
     /// This method assumes ZNet.instance is set, which Execute checks before calling it. A server
-    /// counts as a listen server only when it has a local player and at least one peer, and
-    /// otherwise as a world host. A client's admin flag comes from the session.
+    /// counts as a host only when it has a local player and at least one peer, and otherwise as
+    /// single player. A client's admin flag comes from the session.
     /// </summary>
     static SessionFacts Facts()
     {

@@ -119,7 +119,7 @@ namespace ZalraRia.Tempest.Runtime
 
         public static MischiefCategory CategoryOf(TempestSetting cheat)
         {
-            // Any cheat category other than Server counts as a client setting.
+            // Any cheat category other than World counts as a client setting.
             return TempestSettings.CategoryOf(cheat) == CheatCategory.World
                 ? MischiefCategory.ServerSettings
                 : MischiefCategory.ClientSettings;
@@ -265,8 +265,7 @@ namespace ZalraRia.Tempest.Runtime
                     entry = Bind(b, null);
                     break;
                 case TempestSetting<int> i:
-                    // Minimum and Maximum are cast to the setting's type. A fractional bound on an
-                    // int setting is truncated, so 2.9 becomes 2.
+                    // Minimum and Maximum hold the setting's own type, so the casts only unbox.
                     entry = Bind(i, new AcceptableValueRange<int>((int)i.Minimum, (int)i.Maximum));
                     break;
                 case TempestSetting<float> f:

@@ -109,8 +109,8 @@ namespace ZalraRia.Tempest.Runtime
 
             if (!standing || !StormHazards.Affects(
                 enabled, player.IsDead(), player.InGodMode(), player.InGhostMode())) return;
-            // Timing is checked before the sector scan, so the costly strike search runs at most
-            // once per hazard interval.
+            // Timing is checked before the sector scan, so the costly strike search is skipped while
+            // the last hit's interval runs.
             if (!StormHazards.Due(last, now)) return;
 
             if (!Standing(player.transform.position, current, now)) return;

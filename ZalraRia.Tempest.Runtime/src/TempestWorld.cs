@@ -449,7 +449,7 @@ namespace ZalraRia.Tempest.Runtime
 
             var wasAffected = seenAffected;
             // An end is reported only for an event the player was affected by, and only when the
-            // serial changes or the phase drops to Clear.
+            // serial changes or the phase drops to Idle.
             var ended = seenSerial != 0 && seenPhase != EventPhase.Idle
                 && (serial != seenSerial || phase == EventPhase.Idle) && wasAffected ? LastKind : null;
 

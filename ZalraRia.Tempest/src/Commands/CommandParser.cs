@@ -24,7 +24,7 @@ public sealed class ParsedCommand
     public CommandVerb Verb { get; }
     /// <summary>The event kind a summoning verb asks for; null for every other verb.</summary>
     public EventKind? Kind => CommandParser.KindOf(Verb, Dry);
-    /// <summary>True when the command asked for now rather than a random start.</summary>
+    /// <summary>True when the command asked to start now, with no warning phase.</summary>
     public bool Now { get; }
     /// <summary>True when a Lightning Storm was asked for (<c>lightning</c>, <c>lightningstorm</c>, or a thunderstorm with
     /// <c>lightning</c>/<c>dry</c>): the same storm with strikes multiplied and rain stopped. False otherwise.</summary>

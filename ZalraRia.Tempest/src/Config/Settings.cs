@@ -267,7 +267,7 @@ public sealed class SeasonalWeatherSettings
 /// <summary>Every managed setting.</summary>
 public static class TempestSettings
 {
-    /// <summary>The warning phase that always precedes an event, in seconds.</summary>
+    /// <summary>The clearing phase that always follows an event, in seconds.</summary>
     public const int ClearingSeconds = 60;
 
     /// <summary>Looks a setting up by id.</summary>

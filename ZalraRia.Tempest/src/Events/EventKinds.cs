@@ -4,7 +4,7 @@ using System.Collections.Generic;
 namespace ZalraRia.Tempest.Events
 {
     /// <summary>
-    /// What one rolls use.
+    /// The kinds, the ones a daily roll draws, and what each kind does.
     /// </summary>
     public static class EventKinds
     {

@@ -215,7 +215,7 @@ public static class Scheduler
         }
         var stopTime = Math.Max(0.0, now);
         // Zero warning and zero active seconds put the event straight into clearing, which keeps
-        // its length; Dry is not passed on.
+        // its length; Dry stays with the kind.
         var stopped = new TempestEvent(current.Serial, current.Kind, stopTime, 0, 0, current.ClearingSeconds, current.Seed, current.Biomes);
         return new SchedulerResult(state.With(stopped), SchedulerOutcome.Stopped);
     }
@@ -243,8 +243,7 @@ public static class Scheduler
 }
 
 /// <summary>
-/// The night window, shared here because the scheduler's refusal, the frame's truthful tomorrow, and
-/// the admin forecast must name the same window or the message says one thing and the seam another.
+/// The night window that a night-only event must fit into, or the scheduler refuses it.
 /// </summary>
 public static class NightWindow
 {

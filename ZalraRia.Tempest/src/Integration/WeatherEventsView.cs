@@ -47,8 +47,8 @@ public readonly struct WeatherEventsView : IEquatable<WeatherEventsView>
         float seconds = (float)Math.Max(0, Math.Min(MaximumSecondsLeft, state.SecondsLeft));
         // Extended kinds read as the one uniform neutral.
         if (EventKinds.Extended(e.Kind)) return default;
-        // Only blizzard and thunderstorm reach this line; anything that is not a blizzard reads as
-        // 2.
+        // Only blizzard, thunderstorm and lightning storm reach this line; anything that is not a
+        // blizzard reads as 2.
         int kind = e.Kind == EventKind.Blizzard ? 1 : 2;
         return new WeatherEventsView(kind, (int)state.Phase, seconds, (int)e.Biomes,
             !gameForced && e.Affects(localBiome), 0);
@@ -95,7 +95,7 @@ public static class WeatherEventsDetail
     public const string Id = "meadworks.weather.events.detail";
     public static readonly Version ContractVersion = new(1, 0);
 
-    /// <summary>1..6: 1 blizzard, 2 thunderstorm, 3 dense fog, 4 ash storm, 5 meteor shower, 6 lightning storm.</summary>
+    /// <summary>1..6: 1 blizzard, 2 thunderstorm, 3 lightning storm, 4 dense fog, 5 ash storm, 6 meteor shower.</summary>
     public static int Number(EventKind kind) => (int)kind + 1;
 }
 

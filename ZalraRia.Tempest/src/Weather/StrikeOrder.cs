@@ -199,7 +199,7 @@ namespace ZalraRia.Tempest.Weather
         public const double TelegraphSeconds = 1;
 
         /// <summary>
-        /// Orders that land beyond the coordinate bound, or where spared says no, are dropped and
+        /// Orders that land beyond the coordinate bound, or where spared says yes, are dropped and
         /// never clamped. Damage is clamped to 0 to 200, with NaN treated as 0.
         /// </summary>
         public static System.Collections.Generic.IReadOnlyList<StrikeOrder> Plan(
