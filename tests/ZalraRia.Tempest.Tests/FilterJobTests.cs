@@ -7,8 +7,8 @@ using Xunit;
 
 namespace ZalraRia.Tempest.Tests;
 
-/// <summary>The weather filter, seasonal weather and the NoFogBruh import (J12-J14), through the
-/// plugin as the loader stand-in starts it.</summary>
+/// <summary>The weather filter, seasonal weather and the NoFogBruh import, through the plugin
+/// as the loader stand-in starts it.</summary>
 public class FilterJobTests
 {
     /// <summary>What the game may choose from where the player stands, as "name weight".</summary>

@@ -6,8 +6,8 @@ using ZalraRia.Tempest.Integration;
 
 namespace ZalraRia.Tempest.Tests;
 
-/// <summary>The jobs that meet other mods (J17, J18, Cairn's case of J5/J6), run through the
-/// plugin with the stand-ins of those mods loaded.</summary>
+/// <summary>What meets other mods (module step-aside, capabilities, Cairn's weather display),
+/// run through the plugin with the stand-ins of those mods loaded.</summary>
 public class ModJobTests
 {
     const string Cheats = "[Cheats]\nWeather Commands = true\nPersonal Weather Override = true\n";

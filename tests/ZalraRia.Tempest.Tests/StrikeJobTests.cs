@@ -6,7 +6,7 @@ using Xunit;
 
 namespace ZalraRia.Tempest.Tests;
 
-/// <summary>Strikes, fires and hazards (J9-J11) through the plugin in the stand-in world. Strikes
+/// <summary>Strikes, fires and hazards through the plugin in the stand-in world. Strikes
 /// follow the event's random plan, so each test waits long enough and asserts what must hold.</summary>
 public class StrikeJobTests : IDisposable
 {
